@@ -120,7 +120,7 @@ public sealed class CamServer : IDisposable
         // Blank or whitespace-only text is replaced so the iPad always has something to show.
         var text = string.IsNullOrWhiteSpace(message) ? "The encoder stopped." : message;
         // Straight to the wire, not through the queue - the link is about to be closed.
-        s.SendNow(MessageType.Goodbye, MessageCodec.EncodeGoodbye(new GoodbyeMessage(Code: 1, Message: text)));
+        s.SendNow(MessageType.Goodbye, MessageCodec.EncodeGoodbye(new GoodbyeMessage(Reason: 1, Message: text)));
     }
 
     public void Dispose()
@@ -173,9 +173,9 @@ public sealed class CamServer : IDisposable
     {
         var hello = new HelloMessage(
             1, 1, _deviceId, _options.PcName,
-            ControlPort: (ushort)Math.Clamp(_boundPort, 0, 65535),
+            Port: (ushort)Math.Clamp(_boundPort, 0, 65535),
             Capabilities: _options.Capabilities,
-            MonotonicNs: (ulong)ServerClock.NowNs());
+            ServerTimeNs: (ulong)ServerClock.NowNs());
 
         session.Send(MessageType.Hello, MessageCodec.EncodeHello(hello));
     }
