@@ -429,7 +429,7 @@ public partial class MainWindow : Window
             {
                 // Toggle only shows the overlay; hiding it is the Hide hotkey's job, and
                 // streaming is switched on or off by Start/Stop, not by a keystroke.
-                if (_engine.Running && _settings.Mode != OutputMode.Screen) _engine.ShowOverlay();
+                if (_engine.Running && _settings.Source != CaptureSource.Screen) _engine.ShowOverlay();
             }
             else if (id == 4 || id == _escapeHotkey)
             {

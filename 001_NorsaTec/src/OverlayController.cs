@@ -1,3 +1,4 @@
+using System.IO;
 using System.Runtime.InteropServices;
 using NorsaTec.Capture;
 using NorsaTec.Protocol;
@@ -368,14 +369,14 @@ internal sealed class OverlayController : IDisposable
         int id = handle switch
         {
             OverlayHandle.Move => 32646,
-            OverlayHandle.Left => Win32.IdcSizeWE,
-            OverlayHandle.Right => Win32.IdcSizeWE,
-            OverlayHandle.Top => Win32.IdcSizeNS,
-            OverlayHandle.Bottom => Win32.IdcSizeNS,
-            OverlayHandle.TopLeft => Win32.IdcSizeNWSE,
-            OverlayHandle.BottomRight => Win32.IdcSizeNWSE,
-            OverlayHandle.TopRight => Win32.IdcSizeNESW,
-            OverlayHandle.BottomLeft => Win32.IdcSizeNESW,
+            OverlayHandle.West => Win32.IdcSizeWE,
+            OverlayHandle.East => Win32.IdcSizeWE,
+            OverlayHandle.North => Win32.IdcSizeNS,
+            OverlayHandle.South => Win32.IdcSizeNS,
+            OverlayHandle.NorthWest => Win32.IdcSizeNWSE,
+            OverlayHandle.SouthEast => Win32.IdcSizeNWSE,
+            OverlayHandle.NorthEast => Win32.IdcSizeNESW,
+            OverlayHandle.SouthWest => Win32.IdcSizeNESW,
             _ => Win32.IdcArrow
         };
         return Win32.LoadCursor(nint.Zero, (nint)id);
@@ -388,7 +389,7 @@ internal sealed class OverlayController : IDisposable
         int grip = Math.Max(10, OverlayEdit.RadiusPixels(10, Dpi()));
         OverlayHandle handle = OverlayLayout.HitTest(point.X, point.Y, rect.Width, rect.Height, 0, grip);
         // The close button only ends edit mode and starts no drag.
-        if (handle == OverlayHandle.CloseButton)
+        if (handle == OverlayHandle.Done)
         {
             EndMoveMode();
             return;
@@ -441,10 +442,10 @@ internal sealed class OverlayController : IDisposable
 
     private static void Axes(OverlayHandle handle, out bool moveLeft, out bool moveTop, out bool affectX, out bool affectY)
     {
-        moveLeft = handle is OverlayHandle.Left or OverlayHandle.TopLeft or OverlayHandle.BottomLeft;
-        moveTop = handle is OverlayHandle.Top or OverlayHandle.TopLeft or OverlayHandle.TopRight;
-        affectX = handle is OverlayHandle.Left or OverlayHandle.Right or OverlayHandle.TopLeft or OverlayHandle.TopRight or OverlayHandle.BottomLeft or OverlayHandle.BottomRight;
-        affectY = handle is OverlayHandle.Top or OverlayHandle.Bottom or OverlayHandle.TopLeft or OverlayHandle.TopRight or OverlayHandle.BottomLeft or OverlayHandle.BottomRight;
+        moveLeft = handle is OverlayHandle.West or OverlayHandle.NorthWest or OverlayHandle.SouthWest;
+        moveTop = handle is OverlayHandle.North or OverlayHandle.NorthWest or OverlayHandle.NorthEast;
+        affectX = handle is OverlayHandle.West or OverlayHandle.East or OverlayHandle.NorthWest or OverlayHandle.NorthEast or OverlayHandle.SouthWest or OverlayHandle.SouthEast;
+        affectY = handle is OverlayHandle.North or OverlayHandle.South or OverlayHandle.NorthWest or OverlayHandle.NorthEast or OverlayHandle.SouthWest or OverlayHandle.SouthEast;
     }
 
     private void SavePlacement()

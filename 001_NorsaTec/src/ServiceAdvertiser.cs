@@ -212,7 +212,7 @@ internal sealed class ServiceAdvertiser : IDisposable
             {
                 // Waits up to 2 seconds for the deregistration completion before freeing.
                 _lifetime.Stop(
-                    stop: () =>
+                    deregister: () =>
                     {
                         Interlocked.Exchange(ref _stopping, 1);
                         int status = DnsServiceDeRegister(_request, IntPtr.Zero);
@@ -226,7 +226,7 @@ internal sealed class ServiceAdvertiser : IDisposable
                                 break;
                         }
                     },
-                    tryComplete: () => _done.WaitOne(TimeSpan.FromSeconds(2)),
+                    waitForCallback: () => _done.WaitOne(TimeSpan.FromSeconds(2)),
                     free: FreeNow);
             }
             catch (Exception ex)

@@ -492,9 +492,7 @@ internal sealed class StudioEngine : IDisposable
             Port = _settings.ListenPort,
             PcName = Environment.MachineName,
             DeviceId = _settings.DeviceIdBytes(),
-            Capabilities = Capabilities.HasCamera | Capabilities.HasMic | Capabilities.Hevc |
-                           Capabilities.LowDelayVbr | Capabilities.Hdr | Capabilities.ScreenAudio |
-                           Capabilities.ScreenShare,
+            Capabilities = FeatureNegotiation.ServerV2,
             Authorize = _authority.Decide
         });
         _server.Faulted += ex => AppLog.Write(ex.ToString());
@@ -516,10 +514,10 @@ internal sealed class StudioEngine : IDisposable
 
                 // A newly joined client needs a keyframe before it can decode.
                 _capture.RequestKeyframe();
-                // A client without ScreenAudio still gets the picture, and only the status text
-                // warns about it.
+                // A client without Opus still gets the picture, and only the status text warns
+                // about it.
                 if (ScreenMode && _settings.ScreenAudio &&
-                    !client.Capabilities.HasFlag(Capabilities.ScreenAudio))
+                    !client.Capabilities.HasFlag(Capabilities.Opus))
                 {
                     GameAudioStatus = "Game audio needs the latest CydaZa on the iPad. The picture still works.";
                 }
