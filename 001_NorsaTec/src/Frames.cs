@@ -35,3 +35,15 @@ internal sealed class CaptureRequest
     public bool Encode { get; init; } = true;
     public bool MirrorStream { get; init; }
 }
+
+/// <summary>
+/// A display or window to send. Height caps the output height, as ScreenPlan.OutputSize reads it.
+/// </summary>
+internal sealed class ScreenRequest
+{
+    public required ScreenTarget Target { get; init; }
+    public int Fps { get; init; } = ScreenPlan.DefaultFps;
+    public int Height { get; init; } = ScreenPlan.DefaultHeight;
+    public bool Hevc { get; init; }
+    public int BitrateBps { get; init; } = ScreenPlan.DefaultBitrateH264;
+}
