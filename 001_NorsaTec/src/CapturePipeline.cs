@@ -309,9 +309,11 @@ internal sealed class CapturePipeline : IDisposable
         Action<Nv12Frame> onFrame, Func<int, int, EncoderSettings>? encoderSettings,
         Action<VideoMessage>? onVideo, Action<StreamConfigMessage>? onConfig)
     {
-        var source = ScreenCaptureSource.Start(target, TimeSpan.FromMilliseconds(1000.0 / fps));
+        var source = ScreenCaptureSource.Start(target);
         source.Lost += message =>
         {
+            // A source that has been replaced already has nothing to stop.
+            if (_screen != source) return;
             _screenPreviewActive = false;
             _running = false;
             Failed?.Invoke(message);
@@ -336,6 +338,7 @@ internal sealed class CapturePipeline : IDisposable
     {
         GpuNv12Converter? converter = null;
         (int Width, int Height)? size = null;
+        var announced = false;
         var interval = 1_000_000_000L / fps;
         var due = ServerClock.NowNs();
         try
@@ -349,14 +352,28 @@ internal sealed class CapturePipeline : IDisposable
                     continue;
                 }
                 (due, _) = ScreenPlan.NextTick(due, now, interval);
-                if (!source.TryTakeLatest(out var texture, out var width, out var height, out var captureNs, out var fresh))
-                {
-                    continue;
-                }
 
-                if (size == null)
+                // The texture is the source's and may be replaced at any moment, so it is taken
+                // and read under the lock.
+                var data = Array.Empty<byte>();
+                var converted = false;
+                long captureNs = 0;
+                var fresh = false;
+                lock (source.GpuLock)
                 {
-                    size = outputSize(width, height);
+                    if (source.Device == null || source.Context == null) break;
+                    if (source.TryTakeLatest(out var texture, out var width, out var height, out captureNs, out fresh) && texture != null)
+                    {
+                        size ??= outputSize(width, height);
+                        converter ??= new GpuNv12Converter(source.Device, source.Context);
+                        converted = converter.Convert(texture, size.Value.Width, size.Value.Height, ref data);
+                    }
+                }
+                if (!converted || converter == null || size == null) continue;
+
+                if (!announced)
+                {
+                    announced = true;
                     ActiveMode = $"{source.Method}, {size.Value.Width}×{size.Value.Height}";
                     ModeReady?.Invoke();
                     if (encoderSettings != null)
@@ -364,16 +381,6 @@ internal sealed class CapturePipeline : IDisposable
                         StartEncoder(encoderSettings(size.Value.Width, size.Value.Height), onVideo, onConfig);
                     }
                 }
-
-                var data = Array.Empty<byte>();
-                bool converted;
-                lock (source.GpuLock)
-                {
-                    if (source.Device == null || source.Context == null || texture == null) break;
-                    converter ??= new GpuNv12Converter(source.Device, source.Context);
-                    converted = converter.Convert(texture, size.Value.Width, size.Value.Height, ref data);
-                }
-                if (!converted) continue;
 
                 Deliver(new Nv12Frame
                 {
