@@ -592,8 +592,9 @@ internal sealed class CapturePipeline : IDisposable
                 var iid = TransformIid;
                 _activate.ActivateObject(ref iid, out var instance);
                 _transform = (IMFTransform)instance;
-                Transform.GetAttributes(out var attributes);
-                _async = GetUInt32(attributes, TransformAsync) != 0;
+                // A synchronous encoder may have no attributes at all.
+                _async = Transform.GetAttributes(out var attributes) >= 0 && attributes != null
+                    && GetUInt32(attributes, TransformAsync) != 0;
                 int[] inputIds = [0], outputIds = [0];
                 (_inputId, _outputId) = MftStreamIds.FromResult(Transform.GetStreamIDs(1, inputIds, 1, outputIds), inputIds, outputIds);
                 foreach (var command in AsyncEncoderDriver.Startup) Run(command);
@@ -718,8 +719,8 @@ internal sealed class CapturePipeline : IDisposable
                 case EncoderCommand.UnlockAsync:
                     if (_async)
                     {
-                        Transform.GetAttributes(out var attributes);
-                        SetUInt32(attributes, TransformAsyncUnlock, 1);
+                        Marshal.ThrowExceptionForHR(Transform.GetAttributes(out var attributes));
+                        SetUInt32(attributes!, TransformAsyncUnlock, 1);
                     }
                     break;
                 case EncoderCommand.SetOutputType:

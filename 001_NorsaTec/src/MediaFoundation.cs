@@ -11,7 +11,6 @@ internal static class MediaFoundation
 {
     public const uint Version = 0x00020070;             // MF_VERSION
     public const uint EventNoWait = 1;                   // MF_EVENT_FLAG_NO_WAIT
-    public const int NoMoreTypes = unchecked((int)0xC00D36B9);
     public const int NotAccepting = unchecked((int)0xC00D36B5);
 
     // Source reader stream flags.
@@ -24,14 +23,11 @@ internal static class MediaFoundation
 
     // MFT_ENUM_FLAG values.
     public const uint EnumSync = 0x1;
-    public const uint EnumAsync = 0x2;
     public const uint EnumHardware = 0x4;
     public const uint EnumLocal = 0x10;
     public const uint EnumSortAndFilter = 0x40;
 
     // MFT_MESSAGE_TYPE values.
-    public const int MessageFlush = 0;
-    public const int MessageDrain = 1;
     public const int MessageBeginStreaming = 0x10000000;
     public const int MessageEndStreaming = 0x10000001;
     public const int MessageEndOfStream = 0x10000002;
@@ -306,7 +302,7 @@ internal interface IMFTransform
     [PreserveSig] int GetStreamIDs(int inputSize, [Out] int[] inputIds, int outputSize, [Out] int[] outputIds);
     void GetInputStreamInfo(int streamId, nint info);
     void GetOutputStreamInfo(int streamId, out OutputStreamInfo info);
-    void GetAttributes(out IMFAttributes attributes);
+    [PreserveSig] int GetAttributes(out IMFAttributes? attributes);
     void GetInputStreamAttributes(int streamId, out IMFAttributes attributes);
     void GetOutputStreamAttributes(int streamId, out IMFAttributes attributes);
     void DeleteInputStream(int streamId);
