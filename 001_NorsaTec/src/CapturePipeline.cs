@@ -469,9 +469,9 @@ internal sealed class CapturePipeline : IDisposable
         var input = new RegisterTypeInfo { MajorType = VideoMajorType, Subtype = VideoCapturePlan.Nv12 };
         var output = new RegisterTypeInfo { MajorType = VideoMajorType, Subtype = hevc ? MediaFoundation.Hevc : H264 };
         MFTEnumEx(VideoEncoderCategory, flags, ref input, ref output, out var array, out var count);
-        var found = TakeActivates(array, count).Select(activate => (activate, GetString(activate, TransformFriendlyName))).ToList();
-        var order = EncoderRanking.Order(found.Select(item => item.Item2)).ToList();
-        return found.OrderBy(item => order.IndexOf(item.Item2)).Select(item => (item.activate, item.Item2, hardware));
+        var found = TakeActivates(array, count).Select(activate => (Activate: activate, Name: GetString(activate, TransformFriendlyName))).ToList();
+        var order = EncoderRanking.Order(found.Select(item => item.Name)).ToList();
+        return found.OrderBy(item => order.IndexOf(item.Name)).Select(item => (item.Activate, item.Name, hardware));
     }
 
     /// <summary>What one encoder session is set up with.</summary>
@@ -702,13 +702,16 @@ internal sealed class CapturePipeline : IDisposable
         {
             foreach (var command in AsyncEncoderDriver.OnEvent(signal, Volatile.Read(ref _pending) != null, _keyframeRequested))
             {
+                if (command != EncoderCommand.ProcessOutputOnce)
+                {
+                    Run(command);
+                }
                 // A changed output stream is renegotiated, then drained, as the driver says.
-                if (command == EncoderCommand.ProcessOutputOnce && ProcessOutputOnce() == OutputKind.StreamChange)
+                else if (ProcessOutputOnce() == OutputKind.StreamChange)
                 {
                     Handle(EncoderSignal.StreamChange);
                     return;
                 }
-                if (command != EncoderCommand.ProcessOutputOnce) Run(command);
             }
         }
 
@@ -748,9 +751,6 @@ internal sealed class CapturePipeline : IDisposable
                     break;
                 case EncoderCommand.SubmitInput:
                     SubmitInput();
-                    break;
-                case EncoderCommand.ProcessOutputOnce:
-                    ProcessOutputOnce();
                     break;
                 case EncoderCommand.RenegotiateOutput:
                     Marshal.ThrowExceptionForHR(Transform.GetOutputAvailableType(_outputId, 0, out var type));
