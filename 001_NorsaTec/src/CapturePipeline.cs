@@ -18,7 +18,6 @@ internal sealed class CapturePipeline : IDisposable
 
     private readonly object _gate = new();
     private Nv12Frame? _latest;
-    private IMFSourceReader? _reader;
     private ScreenCaptureSource? _screen;
     private Encoder? _encoder;
     private Thread? _thread;
@@ -92,27 +91,24 @@ internal sealed class CapturePipeline : IDisposable
         Action<VideoMessage>? onVideo = null, Action<StreamConfigMessage>? onConfig = null)
     {
         Stop();
-        IMFSourceReader? reader = null;
+        // The reader and the encoders are made and used on the camera thread, which COM treats
+        // as multithreaded, since the caller may be the window's thread; it hands back the mode.
+        var started = new TaskCompletionSource<NativeVideoMode>();
+        _running = true;
+        _thread = new Thread(() => RunCamera(request, onFrame, onVideo, onConfig, started))
+        {
+            IsBackground = true,
+            Name = "CydaZa Cam camera",
+        };
+        _thread.Start();
         NativeVideoMode mode;
-        int width, height;
         try
         {
-            EnsureStarted();
-            reader = OpenReader(request.CameraSymbolicLink ?? throw new InvalidOperationException("No camera is chosen."));
-            mode = VideoCaptureSession.Open(new CameraFormatReader(reader), request.Width, request.Height, request.Fps);
-
-            // The reader decodes MJPG and converts YUY2 to NV12 at the native size.
-            MFCreateMediaType(out var output);
-            SetGuid(output, MajorType, VideoMajorType);
-            SetGuid(output, Subtype, VideoCapturePlan.Nv12);
-            SetPair(output, FrameSize, mode.Width, mode.Height);
-            Marshal.ThrowExceptionForHR(reader.SetCurrentMediaType(VideoCapturePlan.FirstVideoStream, 0, output));
-            reader.GetCurrentMediaType(VideoCapturePlan.FirstVideoStream, out var current);
-            (width, height) = GetPair(current, FrameSize);
+            mode = started.Task.GetAwaiter().GetResult();
         }
         catch (Exception ex)
         {
-            if (reader != null) Marshal.FinalReleaseComObject(reader);
+            _running = false;
             var failure = new CameraStartException(
                 $"{request.CameraName} ({request.CameraSymbolicLink}) at {request.Width}x{request.Height} @ {request.Fps}: {ex}", ex);
             ErrorDetails = failure.Details;
@@ -122,22 +118,6 @@ internal sealed class CapturePipeline : IDisposable
 
         ActiveMode = mode.Describe();
         ModeReady?.Invoke();
-        if (request.Encode)
-        {
-            var fps = mode.Fps > 0 ? mode.Fps : request.Fps;
-            StartEncoder(new EncoderSettings(width, height, fps, request.Hevc, request.BitrateBps,
-                Math.Max(1, request.GopSeconds) * fps, request.LowDelayVbr, 0, SourceKind.Webcam,
-                request.CameraName ?? "Camera"), onVideo, onConfig);
-        }
-
-        _reader = reader;
-        _running = true;
-        _thread = new Thread(() => ReadCamera(reader, width, height, request.MirrorStream, onFrame))
-        {
-            IsBackground = true,
-            Name = "CydaZa Cam camera",
-        };
-        _thread.Start();
     }
 
     /// <summary>Sends a display or window: captured, made NV12 on the GPU, and encoded.</summary>
@@ -148,7 +128,7 @@ internal sealed class CapturePipeline : IDisposable
         var fps = ScreenPlan.ClampFps(request.Fps);
         StartScreenCapture(request.Target, fps, (w, h) => ScreenPlan.OutputSize(w, h, request.Height), onFrame,
             (w, h) => new EncoderSettings(w, h, fps, request.Hevc, request.BitrateBps, ScreenPlan.GopFrames(fps), false,
-                ScreenPlan.VbvBits(request.BitrateBps, fps), SourceKind.Screen, request.Target.Label),
+                ScreenPlan.VbvBits(request.BitrateBps, fps) / 8, SourceKind.Screen, request.Target.Label),
             onVideo, onConfig);
     }
 
@@ -170,15 +150,9 @@ internal sealed class CapturePipeline : IDisposable
         _screenPreviewActive = false;
         var thread = _thread;
         _thread = null;
-        // A thread that does not end in time still holds the reader, so the reader is left to it.
+        // The camera thread releases its reader as it ends, in time or not.
         var ended = thread == null || thread == Thread.CurrentThread || thread.Join(3000);
         if (!ended) AppLog.Write("Capture thread did not stop in time.");
-        if (_reader != null && ended)
-        {
-            try { Marshal.FinalReleaseComObject(_reader); }
-            catch (Exception ex) { AppLog.Write("Camera close failed: " + ex); }
-        }
-        _reader = null;
         _screen?.Dispose();
         _screen = null;
         _encoder?.Dispose();
@@ -206,6 +180,55 @@ internal sealed class CapturePipeline : IDisposable
         SetUInt32(readerAttributes, AdvancedVideoProcessing, 1);
         MFCreateSourceReaderFromMediaSource(source, readerAttributes, out var reader);
         return reader;
+    }
+
+    /// <summary>
+    /// The camera thread: opens the reader in the mode nearest the request and starts the
+    /// encoder, hands the mode or the failure to Start, reads, and releases the reader.
+    /// </summary>
+    private void RunCamera(CaptureRequest request, Action<Nv12Frame> onFrame, Action<VideoMessage>? onVideo,
+        Action<StreamConfigMessage>? onConfig, TaskCompletionSource<NativeVideoMode> started)
+    {
+        IMFSourceReader? reader = null;
+        try
+        {
+            NativeVideoMode mode;
+            int width, height;
+            try
+            {
+                EnsureStarted();
+                reader = OpenReader(request.CameraSymbolicLink ?? throw new InvalidOperationException("No camera is chosen."));
+                mode = VideoCaptureSession.Open(new CameraFormatReader(reader), request.Width, request.Height, request.Fps);
+
+                // The reader decodes MJPG and converts YUY2 to NV12 at the native size.
+                MFCreateMediaType(out var output);
+                SetGuid(output, MajorType, VideoMajorType);
+                SetGuid(output, Subtype, VideoCapturePlan.Nv12);
+                SetPair(output, FrameSize, mode.Width, mode.Height);
+                Marshal.ThrowExceptionForHR(reader.SetCurrentMediaType(VideoCapturePlan.FirstVideoStream, 0, output));
+                reader.GetCurrentMediaType(VideoCapturePlan.FirstVideoStream, out var current);
+                (width, height) = GetPair(current, FrameSize);
+                if (request.Encode)
+                {
+                    var fps = mode.Fps > 0 ? mode.Fps : request.Fps;
+                    StartEncoder(new EncoderSettings(width, height, fps, request.Hevc, request.BitrateBps,
+                        Math.Max(1, request.GopSeconds) * fps, request.LowDelayVbr, 0, SourceKind.Webcam,
+                        request.CameraName ?? "Camera"), onVideo, onConfig);
+                }
+            }
+            catch (Exception ex)
+            {
+                started.SetException(ex);
+                return;
+            }
+            started.SetResult(mode);
+            ReadCamera(reader, width, height, request.MirrorStream, onFrame);
+        }
+        finally
+        {
+            try { if (reader != null) Marshal.FinalReleaseComObject(reader); }
+            catch (Exception ex) { AppLog.Write("Camera close failed: " + ex); }
+        }
     }
 
     private void ReadCamera(IMFSourceReader reader, int width, int height, bool mirror, Action<Nv12Frame> onFrame)
@@ -476,7 +499,7 @@ internal sealed class CapturePipeline : IDisposable
 
     /// <summary>What one encoder session is set up with.</summary>
     private sealed record EncoderSettings(int Width, int Height, int Fps, bool Hevc, int BitrateBps, int GopFrames,
-        bool LowDelayVbr, uint VbvBits, SourceKind Source, string Label);
+        bool LowDelayVbr, uint BufferBytes, SourceKind Source, string Label);
 
     /// <summary>
     /// The camera's view of its reader: the native types, and the type a mode names set on the
@@ -737,7 +760,8 @@ internal sealed class CapturePipeline : IDisposable
                     SetCodecValue(MeanBitRate, CodecVariant.FromUInt32((uint)_settings.BitrateBps));
                     SetCodecValue(GopSize, CodecVariant.FromUInt32((uint)_settings.GopFrames));
                     SetCodecValue(LowLatencyMode, CodecVariant.FromBool(true));
-                    if (_settings.VbvBits > 0) SetCodecValue(BufferSize, CodecVariant.FromUInt32(_settings.VbvBits));
+                    // The HRD buffer is given in bytes.
+                    if (_settings.BufferBytes > 0) SetCodecValue(BufferSize, CodecVariant.FromUInt32(_settings.BufferBytes));
                     break;
                 case EncoderCommand.BeginStreaming:
                     Transform.ProcessMessage(MessageBeginStreaming, 0);
@@ -846,9 +870,9 @@ internal sealed class CapturePipeline : IDisposable
         }
 
         /// <summary>
-        /// Splits the encoder's Annex B output into access units; a StreamConfig goes out first,
-        /// and again whenever the parameter sets change. Units before the first parameter sets
-        /// cannot be decoded and are dropped.
+        /// Sends the encoder's output sample, one picture however many slices it holds, as one
+        /// access unit; a StreamConfig goes out first, and again whenever the parameter sets
+        /// change. Units before the first parameter sets cannot be decoded and are dropped.
         /// </summary>
         private void Publish(nint samplePointer)
         {
@@ -868,31 +892,29 @@ internal sealed class CapturePipeline : IDisposable
             finally { Marshal.ReleaseComObject(sample); }
 
             var hevc = _settings.Hevc;
-            foreach (var unit in NalUtil.SplitAnnexBAccessUnits(bytes, hevc))
+            var unit = NalUtil.BuildLengthPrefixed(NalUtil.SplitAnnexB(bytes));
+            var vps = new List<ParameterSet>();
+            var sps = new List<ParameterSet>();
+            var pps = new List<ParameterSet>();
+            NalUtil.CollectParameterSets(unit, hevc, new HashSet<string>(), new HashSet<string>(), new HashSet<string>(), vps, sps, pps);
+            if (sps.Count > 0 && pps.Count > 0 && (!hevc || vps.Count > 0))
             {
-                var vps = new List<ParameterSet>();
-                var sps = new List<ParameterSet>();
-                var pps = new List<ParameterSet>();
-                NalUtil.CollectParameterSets(unit, hevc, new HashSet<string>(), new HashSet<string>(), new HashSet<string>(), vps, sps, pps);
-                if (sps.Count > 0 && pps.Count > 0 && (!hevc || vps.Count > 0))
+                var key = string.Join(",", vps.Concat(sps).Concat(pps).Select(set => Convert.ToHexString(set.Bytes)));
+                if (key != _configKey)
                 {
-                    var key = string.Join(",", vps.Concat(sps).Concat(pps).Select(set => Convert.ToHexString(set.Bytes)));
-                    if (key != _configKey)
-                    {
-                        _configKey = key;
-                        _onConfig?.Invoke(Config(vps, sps, pps));
-                    }
+                    _configKey = key;
+                    _onConfig?.Invoke(Config(vps, sps, pps));
                 }
-                if (_configKey == null) continue;
-
-                _onVideo?.Invoke(new VideoMessage(
-                    (ulong)(time * 100),
-                    (ulong)ServerClock.NowNs(),
-                    _frameIndex++,
-                    NalUtil.AccessUnitIsKeyframe(unit, hevc) ? VideoFlags.Keyframe : VideoFlags.None,
-                    (uint)(10_000_000 / _settings.Fps),
-                    unit));
             }
+            if (_configKey == null) return;
+
+            _onVideo?.Invoke(new VideoMessage(
+                (ulong)(time * 100),
+                (ulong)ServerClock.NowNs(),
+                _frameIndex++,
+                NalUtil.AccessUnitIsKeyframe(unit, hevc) ? VideoFlags.Keyframe : VideoFlags.None,
+                (uint)(10_000_000 / _settings.Fps),
+                unit));
         }
 
         private StreamConfigMessage Config(List<ParameterSet> vps, List<ParameterSet> sps, List<ParameterSet> pps)

@@ -7,7 +7,7 @@ namespace NorsaTec;
 /// throwing.
 /// </summary>
 [ComImport]
-[Guid("901DB4C7-31CE-41A2-85DC-8FAA7103C96B")]
+[Guid("901DB4C7-31CE-41A2-85DC-8FA0BF41B8DA")]
 [InterfaceType(ComInterfaceType.InterfaceIsIUnknown)]
 internal interface ICodecApi
 {

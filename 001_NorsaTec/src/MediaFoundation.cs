@@ -341,6 +341,4 @@ internal interface IMFMediaEvent
     void A20(); void A21(); void A22(); void A23(); void A24(); void A25(); void A26(); void A27(); void A28(); void A29();
 
     void GetType(out uint type);
-    void GetExtendedType(out Guid type);
-    void GetStatus(out int status);
 }
