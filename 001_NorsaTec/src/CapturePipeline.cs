@@ -136,8 +136,9 @@ internal sealed class CapturePipeline : IDisposable
     public void StartScreenPreview(ScreenTarget target, Action<Nv12Frame> onFrame)
     {
         Stop();
-        StartScreenCapture(target, ScreenPlan.PreviewFps, ScreenPlan.PreviewSize, onFrame, null, null, null);
+        // Set before the thread starts, which sets it false when it ends, at once or later.
         _screenPreviewActive = true;
+        StartScreenCapture(target, ScreenPlan.PreviewFps, ScreenPlan.PreviewSize, onFrame, null, null, null);
     }
 
     /// <summary>The next frame the encoder takes is a keyframe.</summary>
@@ -399,7 +400,8 @@ internal sealed class CapturePipeline : IDisposable
                     announced = true;
                     ActiveMode = $"{source.Method}, {size.Value.Width}×{size.Value.Height}";
                     ModeReady?.Invoke();
-                    if (encoderSettings != null)
+                    // A Stop that came meanwhile has already released the encoder.
+                    if (encoderSettings != null && _running)
                     {
                         StartEncoder(encoderSettings(size.Value.Width, size.Value.Height), onVideo, onConfig);
                     }

@@ -23,8 +23,9 @@ internal sealed class LoopbackAudio : IDisposable
     private readonly AudioPacketClock _clock = new(ProtocolConstants.OpusSampleRate);
     private readonly List<float> _pending = new();
     private readonly byte[] _packet = new byte[MaxPacketBytes];
-    private WasapiLoopbackCapture? _capture;
+    private WasapiRecorder? _capture;
     private MMDevice? _device;
+    private WaveFormat? _format;
     private LinearResampler? _resampler;
     private IOpusEncoder? _encoder;
     private bool _disposed;
@@ -41,11 +42,16 @@ internal sealed class LoopbackAudio : IDisposable
     /// <summary>Throws when no output device can be captured.</summary>
     public void Start()
     {
-        _device = WasapiLoopbackCapture.GetDefaultLoopbackCaptureDevice();
+        using (var devices = new MMDeviceEnumerator())
+            _device = devices.GetDefaultAudioEndpoint(DataFlow.Render, Role.Multimedia);
         DeviceName = _device.FriendlyName;
-        _capture = new WasapiLoopbackCapture(_device);
-        WaveFormat format = _capture.WaveFormat;
-        if (format.BitsPerSample != 32 && format.BitsPerSample != 16)
+        // Event-driven, so each packet comes when the device delivers it, with its own time.
+        _capture = new WasapiRecorderBuilder().WithDevice(_device).WithLoopbackCapture().Build();
+        // A mix format is usually WAVE_FORMAT_EXTENSIBLE; its plain form names float or PCM.
+        WaveFormat format = _capture.WaveFormat is WaveFormatExtensible extensible ? extensible.ToStandardWaveFormat() : _capture.WaveFormat;
+        _format = format;
+        if (!(format.Encoding == WaveFormatEncoding.IeeeFloat && format.BitsPerSample == 32)
+            && !(format.Encoding == WaveFormatEncoding.Pcm && format.BitsPerSample == 16))
             throw new NotSupportedException($"The output device plays {format.BitsPerSample}-bit audio, which game audio cannot read.");
 
         if (format.SampleRate != ProtocolConstants.OpusSampleRate)
@@ -59,14 +65,13 @@ internal sealed class LoopbackAudio : IDisposable
         AppLog.Write($"Game audio from {DeviceName}: {format.SampleRate} Hz, {format.Channels} channels, {format.BitsPerSample}-bit.");
     }
 
-    private void OnData(object? sender, WaveInEventArgs args)
+    private void OnData(ReadOnlySpan<byte> buffer, AudioClientBufferFlags flags, long devicePosition, long qpcPosition)
     {
-        long arrivedNs = ServerClock.NowNs();
-        WaveFormat format = _capture!.WaveFormat;
-        float[] stereo = ToStereo(args.Buffer, args.BytesRecorded, format);
+        float[] stereo = ToStereo(buffer, _format!);
         if (stereo.Length == 0) return;
-        // The block's first sample was played one block's length before it arrived.
-        long firstNs = AudioPacketClock.FirstSampleNs(arrivedNs, stereo.Length / Channels, format.SampleRate);
+        // WASAPI gives the time of the packet's first frame by the performance counter, which
+        // is the clock ServerClock reads.
+        long firstNs = ServerClock.From100Ns(qpcPosition);
         float[] at48k = _resampler?.Process(stereo) ?? stereo;
 
         lock (_gate)
@@ -105,14 +110,18 @@ internal sealed class LoopbackAudio : IDisposable
     }
 
     /// <summary>
-    /// Interleaved float stereo from what the device delivers: mono is doubled, and more channels
-    /// are folded in, even-numbered ones to the left and odd-numbered ones to the right.
+    /// Interleaved float stereo from what the device delivers, IEEE float or 16-bit PCM: mono is
+    /// doubled, and more channels are folded by speaker position in the standard order (front
+    /// left, front right, centre, LFE, then left/right pairs). Each side takes its front channel
+    /// and 0.707 of the centre and of its surrounds; the LFE is dropped. For example, 5.1 with
+    /// 0.5 on the front left and 0.4 on the centre gives 0.783 left and 0.283 right.
     /// </summary>
-    private static float[] ToStereo(byte[] buffer, int bytes, WaveFormat format)
+    private static float[] ToStereo(ReadOnlySpan<byte> buffer, WaveFormat format)
     {
+        const float Fold = 0.707f;
         int channels = Math.Max(1, format.Channels);
         int bytesPerSample = format.BitsPerSample / 8;
-        int frames = bytes / (bytesPerSample * channels);
+        int frames = buffer.Length / (bytesPerSample * channels);
         var stereo = new float[frames * Channels];
         for (int frame = 0; frame < frames; frame++)
         {
@@ -120,20 +129,18 @@ internal sealed class LoopbackAudio : IDisposable
             for (int channel = 0; channel < channels; channel++)
             {
                 int at = (frame * channels + channel) * bytesPerSample;
-                float sample = bytesPerSample == 4 ? BitConverter.ToSingle(buffer, at) : BitConverter.ToInt16(buffer, at) / 32768f;
+                float sample = bytesPerSample == 4 ? BitConverter.ToSingle(buffer.Slice(at)) : BitConverter.ToInt16(buffer.Slice(at)) / 32768f;
                 if (channels == 1) { left = right = sample; }
-                else if (channel % 2 == 0) left += sample;
-                else right += sample;
+                else if (channel == 0) left += sample;
+                else if (channel == 1) right += sample;
+                else if (channel == 2) { left += Fold * sample; right += Fold * sample; }
+                // Channel 3 is the LFE, which is dropped.
+                else if (channel == 3) continue;
+                else if (channel % 2 == 0) left += Fold * sample;
+                else right += Fold * sample;
             }
-            if (channels > 2)
-            {
-                // Folding keeps the loudness of one pair, so the sum cannot clip.
-                float pairs = (channels + 1) / 2;
-                left /= pairs;
-                right /= channels / 2;
-            }
-            stereo[frame * 2] = left;
-            stereo[frame * 2 + 1] = right;
+            stereo[frame * 2] = Math.Clamp(left, -1f, 1f);
+            stereo[frame * 2 + 1] = Math.Clamp(right, -1f, 1f);
         }
         return stereo;
     }
