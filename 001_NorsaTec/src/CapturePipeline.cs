@@ -259,8 +259,7 @@ internal sealed class CapturePipeline : IDisposable
                 try { data = CopyNv12(sample, width, height); }
                 finally { Marshal.ReleaseComObject(sample); }
                 if (data == null) continue;
-                if (mirror) MirrorNv12(data, width, height);
-                Deliver(new Nv12Frame
+                var frame = new Nv12Frame
                 {
                     Data = data,
                     Width = width,
@@ -269,7 +268,20 @@ internal sealed class CapturePipeline : IDisposable
                     LimitedRange = true,
                     CaptureNs = captureNs,
                     DeliverNs = ServerClock.NowNs(),
-                }, onFrame);
+                };
+                // Only the encoder's copy is mirrored, so the preview and the overlay keep the picture.
+                Nv12Frame? mirrored = null;
+                if (mirror && _encoder != null)
+                {
+                    var bytes = (byte[])data.Clone();
+                    MirrorNv12(bytes, width, height);
+                    mirrored = new Nv12Frame
+                    {
+                        Data = bytes, Width = width, Height = height, Stride = width, LimitedRange = true,
+                        CaptureNs = frame.CaptureNs, DeliverNs = frame.DeliverNs,
+                    };
+                }
+                Deliver(frame, onFrame, mirrored);
             }
         }
         catch (Exception ex)
@@ -322,11 +334,11 @@ internal sealed class CapturePipeline : IDisposable
         }
     }
 
-    private void Deliver(Nv12Frame frame, Action<Nv12Frame> onFrame)
+    private void Deliver(Nv12Frame frame, Action<Nv12Frame> onFrame, Nv12Frame? encoderCopy = null)
     {
         lock (_gate) _latest = frame;
         onFrame(frame);
-        _encoder?.Encode(frame);
+        _encoder?.Encode(encoderCopy ?? frame);
     }
 
     private void StartScreenCapture(ScreenTarget target, int fps, Func<int, int, (int Width, int Height)> outputSize,

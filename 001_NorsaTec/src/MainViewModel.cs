@@ -123,6 +123,12 @@ internal sealed class MainViewModel : Observable
         WifiMode = settings.Mode != OutputMode.Overlay;
         OverlayMode = settings.Mode == OutputMode.Overlay;
         BitrateMbps = settings.BitrateBps / 1_000_000.0;
+        Zoom = settings.Zoom;
+        BorderColor = settings.BorderColor;
+        BorderWidth = settings.BorderWidth;
+        MirrorOverlay = settings.MirrorOverlay;
+        MirrorStream = settings.MirrorStream;
+        Shadow = settings.Shadow;
         StartWithWindows = settings.StartWithWindows;
         StartWhenOpened = settings.StartWhenOpened;
         NumpadHotkeys = settings.Hotkeys.UseNumpadForShowHide;

@@ -118,6 +118,8 @@ public partial class MainWindow : Window
         {
             _engine.Dispose();
             _tray?.Dispose();
+            // What was chosen since the last Start is kept, "Start with Windows" included.
+            _model.WriteSettings();
             _settings.Save();
             return;
         }
@@ -158,6 +160,8 @@ public partial class MainWindow : Window
         }
         catch (Exception ex)
         {
+            // The server started before the capture failed; stopping frees its port for the next Start.
+            _engine.Stop();
             AppLog.Write(ex.ToString());
             _model.ErrorDetails = ex.ToString();
             _model.StatusText = ex.ToString().Contains("HRESULT", StringComparison.OrdinalIgnoreCase)

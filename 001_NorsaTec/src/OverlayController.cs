@@ -267,14 +267,16 @@ internal sealed class OverlayController : IDisposable
             // This runs on the render thread while the window thread writes _lastInputMs, hence
             // the lock. Once the fade reaches zero, edit mode ends here with no key or click.
             double alpha = OverlayEdit.ChromeAlpha(Environment.TickCount64 - _lastInputMs, 5000, 250);
-            if (alpha <= 0)
+            if (alpha > 0)
             {
-                _editing = false;
-                _moveMode = false;
-                return 0f;
+                return (float)alpha;
             }
-            return (float)alpha;
+            _editing = false;
+            _moveMode = false;
         }
+        // Raised outside the lock, as EndEdit does, so the window lets go of Escape.
+        MoveModeChanged?.Invoke();
+        return 0f;
     }
 
     public void ResizeBy(double factor)
@@ -599,14 +601,24 @@ internal sealed class OverlayController : IDisposable
         int width = Math.Max(1, client.Width);
         int height = Math.Max(1, client.Height);
         byte[] pixels = new byte[width * height * 4];
+        // The look chosen in the window: a zoom of 2 shows the middle half of the picture in each
+        // direction; the border width is in DIPs, as the radius is, and 0 draws no ring.
+        double zoom = Math.Max(1, _settings?.Zoom ?? 1);
+        bool mirror = _settings?.MirrorOverlay ?? false;
+        int border = OverlayEdit.RadiusPixels(_settings?.BorderWidth ?? 0, Dpi());
+        Color4 borderColor = GpuOverlay.ParseColor(_settings?.BorderColor ?? "");
+        int cropWidth = Math.Max(1, (int)(frame.Width / zoom));
+        int cropHeight = Math.Max(1, (int)(frame.Height / zoom));
+        int cropX = (frame.Width - cropWidth) / 2;
+        int cropY = (frame.Height - cropHeight) / 2;
         for (int y = 0; y < height; y++)
         {
             // Nearest-neighbour scaling: the source row and column are proportional to the client
             // position.
-            int sy = y * frame.Height / height;
+            int sy = cropY + y * cropHeight / height;
             for (int x = 0; x < width; x++)
             {
-                int sx = x * frame.Width / width;
+                int sx = cropX + (mirror ? width - 1 - x : x) * cropWidth / width;
                 byte yv = frame.Data[sy * frame.Stride + Math.Min(sx, frame.Width - 1)];
                 // In NV12, an interleaved U,V plane of half height follows the Y plane at Stride ×
                 // Height, and (sx & ~1) picks the U byte of the pair for that column. For a
@@ -618,7 +630,12 @@ internal sealed class OverlayController : IDisposable
                 byte v = uvOffset + 1 < frame.Data.Length ? frame.Data[uvOffset + 1] : (byte)128;
                 int offset = (y * width + x) * 4;
                 double cover = Coverage(x + 0.5, y + 0.5, width, height, radius);
-                Yuv(yv, u, v, pixels, offset, cover, chrome, x, y, width, height);
+                // The ring is what the same rounded shape, drawn border pixels further in, leaves
+                // uncovered.
+                double ring = border > 0
+                    ? 1 - Coverage(x + 0.5 - border, y + 0.5 - border, width - 2 * border, height - 2 * border, Math.Max(0, radius - border))
+                    : 0;
+                Yuv(yv, u, v, pixels, offset, cover, chrome, x, y, width, height, ring, borderColor);
             }
         }
         var info = new Win32.BitmapInfo();
@@ -650,7 +667,7 @@ internal sealed class OverlayController : IDisposable
         }
     }
 
-    private static void Yuv(byte yb, byte ub, byte vb, byte[] pixels, int offset, double cover, float chrome, int x, int y, int width, int height)
+    private static void Yuv(byte yb, byte ub, byte vb, byte[] pixels, int offset, double cover, float chrome, int x, int y, int width, int height, double ring, Color4 ringColor)
     {
         double yy = yb / 255.0;
         double u = (ub / 255.0) - 0.5;
@@ -659,6 +676,10 @@ internal sealed class OverlayController : IDisposable
         double r = Math.Clamp((yy + 1.5748 * v) * 255, 0, 255);
         double g = Math.Clamp((yy - 0.1873 * u - 0.4681 * v) * 255, 0, 255);
         double b = Math.Clamp((yy + 1.8556 * u) * 255, 0, 255);
+        // The border ring covers the picture, softened at its inner edge.
+        r += (ringColor.R * 255 - r) * ring;
+        g += (ringColor.G * 255 - g) * ring;
+        b += (ringColor.B * 255 - b) * ring;
         if (chrome > 0.02 && CornerHandle(x, y, width, height))
         {
             // Handles use 61,220,151, the colour the GPU path passes as 0.239, 0.863, 0.592. They
@@ -939,7 +960,8 @@ internal sealed class OverlayController : IDisposable
             return buffer.ToArray();
         }
 
-        private static Color4 ParseColor(string text)
+        /// <summary>"#RRGGBB" as a colour; an unreadable value keeps the default border colour, #F4F6FB.</summary>
+        public static Color4 ParseColor(string text)
         {
             try
             {
@@ -953,7 +975,7 @@ internal sealed class OverlayController : IDisposable
             catch
             {
             }
-            return new Color4(1, 1, 1, 1);
+            return new Color4(0xF4 / 255f, 0xF6 / 255f, 0xFB / 255f, 1f);
         }
     }
 
