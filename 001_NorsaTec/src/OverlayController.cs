@@ -25,6 +25,7 @@ internal sealed class OverlayController : IDisposable
     private CapturePipeline? _pipeline;
     private GpuOverlay? _gpu;
     private AppSettings? _settings;
+    private Color4 _borderColor;
     private OverlayHandle _drag;
     private Win32.Point _dragStart;
     private PixelRect _dragRect;
@@ -51,6 +52,8 @@ internal sealed class OverlayController : IDisposable
     {
         _pipeline = pipeline;
         _settings = settings;
+        // Parsed once here, not for every frame drawn.
+        _borderColor = GpuOverlay.ParseColor(settings.BorderColor);
         if (_hwnd == nint.Zero)
         {
             CreateWindow(settings);
@@ -606,7 +609,6 @@ internal sealed class OverlayController : IDisposable
         double zoom = Math.Max(1, _settings?.Zoom ?? 1);
         bool mirror = _settings?.MirrorOverlay ?? false;
         int border = OverlayEdit.RadiusPixels(_settings?.BorderWidth ?? 0, Dpi());
-        Color4 borderColor = GpuOverlay.ParseColor(_settings?.BorderColor ?? "");
         int cropWidth = Math.Max(1, (int)(frame.Width / zoom));
         int cropHeight = Math.Max(1, (int)(frame.Height / zoom));
         int cropX = (frame.Width - cropWidth) / 2;
@@ -635,7 +637,7 @@ internal sealed class OverlayController : IDisposable
                 double ring = border > 0
                     ? 1 - Coverage(x + 0.5 - border, y + 0.5 - border, width - 2 * border, height - 2 * border, Math.Max(0, radius - border))
                     : 0;
-                Yuv(yv, u, v, pixels, offset, cover, chrome, x, y, width, height, ring, borderColor);
+                Yuv(yv, u, v, pixels, offset, cover, chrome, x, y, width, height, ring, _borderColor);
             }
         }
         var info = new Win32.BitmapInfo();
