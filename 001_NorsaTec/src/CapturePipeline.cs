@@ -259,15 +259,16 @@ internal sealed class CapturePipeline : IDisposable
                 try { data = CopyNv12(sample, width, height); }
                 finally { Marshal.ReleaseComObject(sample); }
                 if (data == null) continue;
-                var frame = new Nv12Frame
+                var deliverNs = ServerClock.NowNs();
+                Nv12Frame Frame(byte[] bytes) => new()
                 {
-                    Data = data,
+                    Data = bytes,
                     Width = width,
                     Height = height,
                     Stride = width,
                     LimitedRange = true,
                     CaptureNs = captureNs,
-                    DeliverNs = ServerClock.NowNs(),
+                    DeliverNs = deliverNs,
                 };
                 // Only the encoder's copy is mirrored, so the preview and the overlay keep the picture.
                 Nv12Frame? mirrored = null;
@@ -275,13 +276,9 @@ internal sealed class CapturePipeline : IDisposable
                 {
                     var bytes = (byte[])data.Clone();
                     MirrorNv12(bytes, width, height);
-                    mirrored = new Nv12Frame
-                    {
-                        Data = bytes, Width = width, Height = height, Stride = width, LimitedRange = true,
-                        CaptureNs = frame.CaptureNs, DeliverNs = frame.DeliverNs,
-                    };
+                    mirrored = Frame(bytes);
                 }
-                Deliver(frame, onFrame, mirrored);
+                Deliver(Frame(data), onFrame, mirrored);
             }
         }
         catch (Exception ex)
