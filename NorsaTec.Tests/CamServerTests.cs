@@ -1,3 +1,4 @@
+using System.Net;
 using System.Net.Sockets;
 using NorsaTec.Protocol;
 using Xunit;
@@ -151,6 +152,38 @@ public class CamServerTests
     }
 
     [Fact]
+    public void Stopping_the_server_also_closes_a_connection_that_never_paired()
+    {
+        using var rig = new ServerRig();
+        using var raw = new RawClient(rig.Server.BoundPort);
+        Assert.NotNull(raw.Next(MessageType.Hello));
+
+        rig.Server.Dispose();
+        Assert.Null(raw.Next(MessageType.PairAccept));
+    }
+
+    [Fact]
+    public void A_client_that_gets_no_hello_gives_up_and_closes_its_socket()
+    {
+        var silent = new TcpListener(IPAddress.Loopback, 0);
+        silent.Start();
+        try
+        {
+            int port = ((IPEndPoint)silent.LocalEndpoint).Port;
+            Assert.Throws<TimeoutException>(() => CamClient.Connect("127.0.0.1", port, "Test iPad", "ipad-1", ServerRig.Code, false, 300));
+
+            using var accepted = silent.AcceptTcpClient();
+            accepted.ReceiveTimeout = 4000;
+            var chunk = new byte[256];
+            while (accepted.GetStream().Read(chunk, 0, chunk.Length) > 0) { }
+        }
+        finally
+        {
+            silent.Stop();
+        }
+    }
+
+    [Fact]
     public void A_client_of_another_protocol_version_is_refused()
     {
         using var rig = new ServerRig();
@@ -246,11 +279,37 @@ public class CamServerTests
     }
 
     [Fact]
+    public void A_goodbye_sent_during_a_large_picture_waits_for_it_to_finish()
+    {
+        using var rig = new ServerRig();
+        using var raw = new RawClient(rig.Server.BoundPort);
+        raw.Send(MessageType.ClientHello, MessageCodec.EncodeClientHello(new ClientHelloMessage(1, "iPad", "ipad-1", Capabilities.H264)));
+        raw.Send(MessageType.PairRequest, MessageCodec.EncodePairRequest(new PairRequestMessage(PairMethod.Pin, ServerRig.Code)));
+        Assert.NotNull(raw.Next(MessageType.PairAccept));
+        WaitUntil(() => rig.Server.HasClient);
+
+        // Nothing is read for a while, so the writer stops part-way through the picture.
+        var picture = Enumerable.Range(0, 4 << 20).Select(i => (byte)(i * 7)).ToArray();
+        rig.Server.PublishVideo(new VideoMessage(1, 2, 3, VideoFlags.Keyframe, 333333, picture));
+        Thread.Sleep(300);
+        var goodbye = Task.Run(() => rig.Server.PublishGoodbye("Stopped."));
+        Thread.Sleep(300);
+
+        Assert.Equal(picture, MessageCodec.DecodeVideo(raw.Next(MessageType.Video)).AccessUnit);
+        Assert.Equal("Stopped.", MessageCodec.DecodeGoodbye(raw.Next(MessageType.Goodbye)).Message);
+        Assert.True(goodbye.Wait(4000));
+    }
+
+    [Fact]
     public void Goodbye_goes_both_ways()
     {
         using var rig = new ServerRig();
         var left = 0;
         rig.Server.ClientLeft += () => Interlocked.Increment(ref left);
+        // A handler that throws on a connection's own thread is reported, not left to end the process.
+        var faults = 0;
+        rig.Server.ClientLeft += () => throw new InvalidOperationException("handler");
+        rig.Server.Faulted += _ => Interlocked.Increment(ref faults);
 
         using (var raw = new RawClient(rig.Server.BoundPort))
         {
@@ -270,5 +329,6 @@ public class CamServerTests
         WaitUntil(() => rig.Server.HasClient);
         client.Dispose();
         WaitUntil(() => left == 2 && !rig.Server.HasClient && rig.Server.Client == null);
+        WaitUntil(() => faults == 2);
     }
 }

@@ -26,6 +26,11 @@ public class ProtocolLogicTests
         var delimited = NalUtil.SplitAnnexBAccessUnits(AnnexB(new byte[] { 0x09, 0xF0 }, Slice, new byte[] { 0x09, 0xF0 }, Slice), hevc: false);
         Assert.Equal(2, delimited.Count);
 
+        // Without delimiters, parameter sets repeated before the next keyframe lead that picture.
+        var repeated = NalUtil.SplitAnnexBAccessUnits(AnnexB(Sps, Pps, Idr, Sps, Pps, Idr), hevc: false);
+        Assert.Equal(2, repeated.Count);
+        Assert.Equal(new[] { Sps, Pps, Idr }, NalUtil.ReadLengthPrefixed(repeated[1]));
+
         // Trailing zeros are padding, bytes before the first start code are dropped.
         var nals = NalUtil.SplitAnnexB(new byte[] { 0xAA, 0, 0, 1, 0x65, 0x10, 0, 0, 0, 0, 1, 0x41, 0x20 });
         Assert.Equal(new[] { new byte[] { 0x65, 0x10 }, new byte[] { 0x41, 0x20 } }, nals);
@@ -40,6 +45,8 @@ public class ProtocolLogicTests
 
         // A length that runs past the end stops the read.
         Assert.Single(NalUtil.ReadLengthPrefixed(au.Concat(new byte[] { 9, 0, 0, 0, 1 }).ToArray()));
+        // So does a length just under 2^31, where offset plus length would overflow.
+        Assert.Single(NalUtil.ReadLengthPrefixed(au.Concat(new byte[] { 0xFF, 0xFF, 0xFF, 0x7F, 1 }).ToArray()));
     }
 
     [Fact]

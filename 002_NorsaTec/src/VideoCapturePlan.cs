@@ -37,7 +37,8 @@ internal static class VideoCapturePlan
         // ToByteArray puts the first field little-endian, so bytes 0-3 spell the FourCC;
         // non-printable text falls back to the GUID.
         byte[] bytes = subtype.ToByteArray();
-        string text = System.Text.Encoding.ASCII.GetString(bytes, 0, 4);
+        // Latin-1 keeps bytes above 0x7F above 0x7E, where ASCII would turn them into '?'.
+        string text = System.Text.Encoding.Latin1.GetString(bytes, 0, 4);
         return text.All(ch => ch >= 0x20 && ch <= 0x7e) ? text : subtype.ToString("D");
     }
 

@@ -35,8 +35,15 @@ public sealed class CamClient : IDisposable
     {
         var client = new TcpClient { NoDelay = true };
         // ConnectAsync is waited on with the timeout so an unreachable host cannot block forever.
-        if (!client.ConnectAsync(host, port).Wait(timeoutMs))
+        // A connection that times out or fails is closed before the exception leaves.
+        bool connected;
+        try { connected = client.ConnectAsync(host, port).Wait(timeoutMs); }
+        catch { client.Dispose(); throw; }
+        if (!connected)
+        {
+            client.Dispose();
             throw new TimeoutException("Timed out connecting to CydaZa Cam.");
+        }
 
         var result = new CamClient(client);
         // The reader must run before the handshake, because Hello and the pairing reply only
@@ -54,7 +61,10 @@ public sealed class CamClient : IDisposable
         while (result.Hello is null)
         {
             if (Environment.TickCount64 - deadline > timeoutMs)
+            {
+                result.Dispose();
                 throw new TimeoutException("Timed out waiting for Hello.");
+            }
             Thread.Sleep(10);
         }
 

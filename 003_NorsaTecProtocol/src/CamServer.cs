@@ -29,6 +29,8 @@ public sealed class CamServer : IDisposable
 
     private readonly object _gate = new();
     private Session? _session;
+    /// <summary>Every open connection, paired or not, so Dispose can close them all.</summary>
+    private readonly List<Session> _open = new();
     private StreamConfigMessage? _config;
     private int _boundPort;
 
@@ -129,6 +131,10 @@ public sealed class CamServer : IDisposable
         // Session.Dispose calls back into OnSessionEnded, which locks _gate again; Monitor locks
         // are reentrant on one thread, so this does not deadlock.
         lock (_gate) { _session?.Dispose(); _session = null; }
+        // Connections that never paired are closed too; each one's OnSessionEnded removes it.
+        Session[] open;
+        lock (_gate) open = _open.ToArray();
+        foreach (var s in open) s.Dispose();
         try { _listener?.Stop(); } catch { /* not listening any more */ }
         _listener = null;
         _cts?.Dispose();
@@ -164,6 +170,7 @@ public sealed class CamServer : IDisposable
             // Every connection gets a session at once, but only pairing installs it as the current
             // one.
             var session = new Session(client, this);
+            lock (_gate) _open.Add(session);
             session.Start();
         }
     }
@@ -213,6 +220,9 @@ public sealed class CamServer : IDisposable
             return;
         }
 
+        // A fresh number for this session.
+        uint sessionId = BitConverter.ToUInt32(RandomNumberGenerator.GetBytes(4));
+
         Session? old;
         lock (_gate)
         {
@@ -224,16 +234,14 @@ public sealed class CamServer : IDisposable
             // The new session takes the slot before the old one is disposed, so the old one's
             // OnSessionEnded finds it is no longer current and raises no ClientLeft.
             _session = session;
+            // Video, audio and goodbye go only to sessions marked paired. Marked inside the lock,
+            // so another iPad authorised at the same moment finds this one busy.
+            session.MarkPaired(hello.ClientId, hello.ClientName, sessionId);
         }
         // A session pairing a second time must not dispose itself.
         if (old != null && !ReferenceEquals(old, session))
             old.Dispose();
 
-        // A fresh number for this session.
-        uint sessionId = BitConverter.ToUInt32(RandomNumberGenerator.GetBytes(4));
-
-        // Video, audio and goodbye go only to sessions marked paired.
-        session.MarkPaired(hello.ClientId, hello.ClientName, sessionId);
         // The control queue is first in, first out, so PairAccept reaches the iPad before
         // StreamConfig.
         session.Send(MessageType.PairAccept,
@@ -278,6 +286,7 @@ public sealed class CamServer : IDisposable
         bool wasClient = false;
         lock (_gate)
         {
+            _open.Remove(session);
             // Only the current session clears the slot; a replaced or refused one leaves it alone.
             if (ReferenceEquals(_session, session))
             {
@@ -290,7 +299,9 @@ public sealed class CamServer : IDisposable
 
         // Cleared before ClientLeft so handlers see no client.
         Client = null;
-        ClientLeft?.Invoke();
+        // This runs on a reader or writer thread, where a handler's exception would end the
+        // process; it goes to Faulted instead.
+        try { ClientLeft?.Invoke(); } catch (Exception ex) { Faulted?.Invoke(ex); }
     }
 
     private void OnKeyframe(KeyframeRequestMessage message) => KeyframeRequested?.Invoke(message);
@@ -336,6 +347,8 @@ public sealed class CamServer : IDisposable
         public Capabilities ClientCapabilities => _hello?.Capabilities ?? Capabilities.None;
 
         private readonly object _writeGate = new();
+        /// <summary>Held for every write to the socket, so a frame sent now never lands inside one being sent.</summary>
+        private readonly object _streamGate = new();
         private readonly Queue<byte[]> _control = new();
         private byte[]? _video;                 // the one video frame waiting to go out
         private bool _videoIsKeyframe;
@@ -380,7 +393,7 @@ public sealed class CamServer : IDisposable
         public void SendNow(MessageType type, byte[] payload)
         {
             var framed = MessageCodec.Pack(type, payload);
-            lock (_writeGate)
+            lock (_streamGate)
             {
                 try { _stream.Write(framed, 0, framed.Length); _stream.Flush(); }
                 catch { /* the link is going down anyway */ }
@@ -450,8 +463,12 @@ public sealed class CamServer : IDisposable
 
                     try
                     {
-                        _stream.Write(next, 0, next.Length);
-                        _stream.Flush();
+                        // Not under _writeGate, so publishers can replace the waiting frame meanwhile.
+                        lock (_streamGate)
+                        {
+                            _stream.Write(next, 0, next.Length);
+                            _stream.Flush();
+                        }
                     }
                     catch
                     {

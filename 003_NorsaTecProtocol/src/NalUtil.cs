@@ -30,7 +30,8 @@ public static class NalUtil
 
     /// <summary>
     /// Groups Annex B NAL units into access units and returns each one length-prefixed. A new unit
-    /// starts at an access unit delimiter, or at a VCL NAL once the current unit already holds one.
+    /// starts at an access unit delimiter, or once the current unit already holds a VCL NAL, at the
+    /// next VCL NAL or at a parameter set or SEI that leads the next picture.
     /// </summary>
     public static List<byte[]> SplitAnnexBAccessUnits(ReadOnlySpan<byte> data, bool hevc)
     {
@@ -52,9 +53,11 @@ public static class NalUtil
             // In HEVC, types 0–31 are VCL. For H.264, only non-IDR (1) and IDR (5) slices count
             // here.
             var isVcl = hevc ? type <= 31 : type is 1 or 5;
+            // VPS, SPS, PPS and prefix SEI (32-34, 39) in HEVC, SEI, SPS and PPS (6-8) in H.264.
+            var leadsPicture = hevc ? type is >= 32 and <= 34 or 39 : type is >= 6 and <= 8;
 
             // The Count check stops a leading delimiter from emitting an empty access unit.
-            if (current.Count > 0 && (isAudOrAud || (isVcl && hasVcl)))
+            if (current.Count > 0 && (isAudOrAud || ((isVcl || leadsPicture) && hasVcl)))
             {
                 result.Add(BuildLengthPrefixed(current));
                 current.Clear();
@@ -180,7 +183,8 @@ public static class NalUtil
                          (accessUnit[offset + 2] << 16) |
                          (accessUnit[offset + 3] << 24);
             offset += 4;
-            if (length < 0 || offset + length > accessUnit.Length)
+            // Compared against what is left, so a length near the maximum cannot overflow the sum.
+            if (length < 0 || length > accessUnit.Length - offset)
             {
                 break;
             }
