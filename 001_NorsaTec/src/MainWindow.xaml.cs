@@ -325,7 +325,8 @@ public partial class MainWindow : Window
         {
             _model.ErrorDetails = exception.ToString();
             _model.StatusText = status;
-            if (_engine.Running) StartButton.Content = "Stop";
+            // The button names what a click does now, so a crash that stopped the engine shows Start.
+            StartButton.Content = _engine.Running ? "Stop" : "Start";
         });
     }
 

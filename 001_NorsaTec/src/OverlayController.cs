@@ -95,7 +95,9 @@ internal sealed class OverlayController : IDisposable
     {
         if (_editing)
         {
+            // EndEdit raises MoveModeChanged itself.
             EndEdit();
+            return;
         }
         else
         {
@@ -765,9 +767,10 @@ internal sealed class OverlayController : IDisposable
 
         public static GpuOverlay Create(nint hwnd)
         {
-            D3D11.D3D11CreateDevice(nint.Zero, DriverType.Hardware, DeviceCreationFlags.BgraSupport, new[] { FeatureLevel.Level_11_0 }, out ID3D11Device device, out _, out ID3D11DeviceContext context).CheckError();
+            // The shaders are read first, so a missing one leaves no device behind.
             byte[] vsBytes = ShaderBytes("NorsaTec.Assets.OverlayVs.cso");
             byte[] psBytes = ShaderBytes("NorsaTec.Assets.OverlayPs.cso");
+            D3D11.D3D11CreateDevice(nint.Zero, DriverType.Hardware, DeviceCreationFlags.BgraSupport, new[] { FeatureLevel.Level_11_0 }, out ID3D11Device device, out _, out ID3D11DeviceContext context).CheckError();
             ID3D11VertexShader vs = device.CreateVertexShader(vsBytes);
             ID3D11PixelShader ps = device.CreatePixelShader(psBytes);
             ID3D11InputLayout layout = device.CreateInputLayout(new[]
@@ -797,7 +800,16 @@ internal sealed class OverlayController : IDisposable
             ID3D11BlendState blendState = device.CreateBlendState(blend);
             ID3D11RasterizerState raster = device.CreateRasterizerState(new RasterizerDescription(CullMode.None, FillMode.Solid));
             var overlay = new GpuOverlay(device, context, vs, ps, layout, vertices, cbuffer, sampler, blendState, raster);
-            overlay.EnsureSwap(hwnd);
+            try
+            {
+                overlay.EnsureSwap(hwnd);
+            }
+            catch
+            {
+                // Nothing keeps a failed overlay, so its device and resources are released here.
+                overlay.Dispose();
+                throw;
+            }
             return overlay;
         }
 
@@ -809,7 +821,9 @@ internal sealed class OverlayController : IDisposable
             Win32.GetClientRect(hwnd, out Win32.Rect client);
             if (client.Width != _backW || client.Height != _backH)
             {
-                // The buffer follows the window's client area.
+                // The buffer follows the window's client area. ClearState unbinds the old target
+                // first, since ResizeBuffers fails while a view of a buffer is still bound.
+                _context.ClearState();
                 _rtv?.Dispose();
                 // A count of 0 and Format.Unknown keep the existing buffer count and format.
                 _swap!.ResizeBuffers(0, (uint)Math.Max(1, client.Width), (uint)Math.Max(1, client.Height), Format.Unknown, SwapChainFlags.None);

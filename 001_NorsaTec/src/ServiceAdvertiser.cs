@@ -101,6 +101,11 @@ internal sealed class ServiceAdvertiser : IDisposable
         private readonly DNS_SERVICE_REGISTER_COMPLETE _callback;
         private readonly DnsLifetime _lifetime = new();
         private readonly ManualResetEvent _done = new(false);
+        /// <summary>
+        /// Set by the registration's own completion, with its status in _registerStatus.
+        /// </summary>
+        private readonly ManualResetEvent _registered = new(false);
+        private uint _registerStatus;
         private readonly IntPtr _request;
         private readonly IntPtr _instance;
         private readonly IntPtr[] _strings;
@@ -163,12 +168,25 @@ internal sealed class ServiceAdvertiser : IDisposable
             Marshal.Copy(keyPtrs, 0, keyArray, keyPtrs.Length);
             Marshal.Copy(valuePtrs, 0, valueArray, valuePtrs.Length);
 
-            // The cast wraps ports above 65535, e.g. 70000 becomes 4464.
-            IntPtr svcInstance = DnsServiceConstructInstance(instance, host,
-                IntPtr.Zero, IntPtr.Zero, (ushort)port, 0, 0,
-                (uint)keys.Length, keyArray, valueArray);
-            Marshal.FreeHGlobal(keyArray);
-            Marshal.FreeHGlobal(valueArray);
+            // The cast wraps ports above 65535, e.g. 70000 becomes 4464. Where the entry point is
+            // missing the call throws, and the strings are freed before the exception leaves.
+            IntPtr svcInstance;
+            try
+            {
+                svcInstance = DnsServiceConstructInstance(instance, host,
+                    IntPtr.Zero, IntPtr.Zero, (ushort)port, 0, 0,
+                    (uint)keys.Length, keyArray, valueArray);
+            }
+            catch
+            {
+                FreeStrings(strings.ToArray());
+                throw;
+            }
+            finally
+            {
+                Marshal.FreeHGlobal(keyArray);
+                Marshal.FreeHGlobal(valueArray);
+            }
             if (svcInstance == IntPtr.Zero)
             {
                 FreeStrings(strings.ToArray());
@@ -197,6 +215,12 @@ internal sealed class ServiceAdvertiser : IDisposable
             var registration = new WindowsRegistration(callback, requestMem, svcInstance, strings.ToArray(), self);
             self.Target = registration;
             int status = DnsServiceRegister(requestMem, IntPtr.Zero);
+            // A pending registration reports its outcome through OnComplete; waiting for it up to
+            // 2 seconds lets a failure, such as a name conflict, still fall back to mDNS.
+            if (status == DnsRequestPending && registration._registered.WaitOne(TimeSpan.FromSeconds(2)))
+            {
+                status = (int)registration._registerStatus;
+            }
             if (status != DnsRequestPending && status != 0)
             {
                 AppLog.Write($"DnsServiceRegister status {status}");
@@ -265,21 +289,31 @@ internal sealed class ServiceAdvertiser : IDisposable
                 _self.Free();
             }
             _done.Dispose();
+            _registered.Dispose();
             GC.KeepAlive(_callback);
         }
 
         /// <summary>
         /// Runs on a native thread, so every exception is swallowed rather than allowed to reach
-        /// native code.
+        /// native code. The instance handed in is the caller's to free.
         /// </summary>
         private static void OnComplete(uint status, IntPtr context, IntPtr instance)
         {
             try
             {
+                if (instance != IntPtr.Zero)
+                {
+                    DnsServiceFreeInstance(instance);
+                }
                 var handle = GCHandle.FromIntPtr(context);
                 if (handle.Target is WindowsRegistration r && Volatile.Read(ref r._stopping) == 1)
                 {
                     r.Signal();
+                }
+                else if (handle.Target is WindowsRegistration registering)
+                {
+                    registering._registerStatus = status;
+                    registering._registered.Set();
                 }
             }
             catch
