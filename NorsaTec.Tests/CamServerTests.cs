@@ -292,12 +292,13 @@ public class CamServerTests
         var picture = Enumerable.Range(0, 4 << 20).Select(i => (byte)(i * 7)).ToArray();
         rig.Server.PublishVideo(new VideoMessage(1, 2, 3, VideoFlags.Keyframe, 333333, picture));
         Thread.Sleep(300);
-        var goodbye = Task.Run(() => rig.Server.PublishGoodbye("Stopped."));
+        var goodbye = new Thread(() => rig.Server.PublishGoodbye("Stopped."));
+        goodbye.Start();
         Thread.Sleep(300);
 
         Assert.Equal(picture, MessageCodec.DecodeVideo(raw.Next(MessageType.Video)).AccessUnit);
         Assert.Equal("Stopped.", MessageCodec.DecodeGoodbye(raw.Next(MessageType.Goodbye)).Message);
-        Assert.True(goodbye.Wait(4000));
+        Assert.True(goodbye.Join(4000));
     }
 
     [Fact]
