@@ -231,9 +231,11 @@ public static class OverlayLayout
 
         if (keepAspect)
         {
-            // Width leads on every handle and the height is derived from it;
-            // the edge opposite the handle stays where it is.
+            // Width leads on every handle but north and south, where the dragged height does, and
+            // the height is derived from it; the edge opposite the handle stays where it is.
             int width = Math.Max(MinWidth, right - left);
+            if (handle is OverlayHandle.North or OverlayHandle.South)
+                width = Math.Max(MinWidth, (int)Math.Round((bottom - top) * aspect));
             // For example, a 640-wide window at 16:9 becomes 360 high. Widths below 160 are raised
             // before the height is worked out.
             int height = Math.Max(MinHeight, (int)Math.Round(width / aspect));
