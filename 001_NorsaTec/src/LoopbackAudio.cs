@@ -69,6 +69,8 @@ internal sealed class LoopbackAudio : IDisposable
     {
         float[] stereo = ToStereo(buffer, _format!);
         if (stereo.Length == 0) return;
+        // WASAPI says to ignore the bytes of a packet marked silent; it still counts as silence.
+        if ((flags & AudioClientBufferFlags.Silent) != 0) Array.Clear(stereo);
         // WASAPI gives the time of the packet's first frame by the performance counter, which
         // is the clock ServerClock reads.
         long firstNs = ServerClock.From100Ns(qpcPosition);
