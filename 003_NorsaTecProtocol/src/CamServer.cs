@@ -1,5 +1,3 @@
-using System.Buffers.Binary;
-using System.Collections;
 using System.Net;
 using System.Net.Sockets;
 using System.Security.Cryptography;

@@ -22,3 +22,5 @@ public sealed record ClientHelloMessage(
 public sealed record PairRequestMessage(PairMethod Method, string Secret);
 
 public sealed record PairAcceptMessage(string Token, uint SessionId);
+
+public sealed record PairRejectMessage(PairRejectReason Reason, string Message);

@@ -1,5 +1,3 @@
-using System.Buffers.Binary;
-
 namespace NorsaTec.Protocol;
 
 public readonly record struct NalUnit(int Type, byte[] Data, bool IsH264);

@@ -1,12 +1,4 @@
-using System.Collections.Generic;
-using System.Runtime.CompilerServices;
-using System.Security.Cryptography;
-using System.Text.Json;
-using System.Text.Json.Serialization;
-
 namespace NorsaTec.Protocol;
-
-public sealed record PairRejectMessage(PairRejectReason Reason, string Message);
 
 public sealed record ParameterSet(byte[] Bytes);
 

@@ -1,6 +1,3 @@
-using System.Buffers.Binary;
-using System.Text.Json;
-
 namespace NorsaTec.Protocol;
 
 /// <summary>AUDIO message body.</summary>
