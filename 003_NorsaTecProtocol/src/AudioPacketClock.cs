@@ -23,7 +23,7 @@ public sealed class AudioPacketClock
     private long _received;
     private long _stamped;
 
-    public AudioPacketClock(int sampleRate = 48000)
+    public AudioPacketClock(int sampleRate = ProtocolConstants.OpusSampleRate)
     {
         if (sampleRate <= 0) throw new ArgumentOutOfRangeException(nameof(sampleRate));
         _sampleRate = sampleRate;

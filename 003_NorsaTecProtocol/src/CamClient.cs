@@ -71,7 +71,7 @@ public sealed class CamClient : IDisposable
         // Sent only after Hello has arrived. H264, ClockSync and KeyframeRequest are always
         // advertised, along with any extra capabilities passed in.
         result.Send(MessageType.ClientHello, MessageCodec.EncodeClientHello(new ClientHelloMessage(
-            1,
+            ProtocolConstants.ProtocolVersion,
             clientName,
             clientId,
             Capabilities.H264 | Capabilities.ClockSync | Capabilities.KeyframeRequest | extraCapabilities)));

@@ -177,8 +177,8 @@ public sealed class CamServer : IDisposable
     private void OnHelloNeeded(Session session)
     {
         var hello = new HelloMessage(
-            1, 1, _deviceId, _options.PcName,
-            Port: (ushort)Math.Clamp(_boundPort, 0, 65535),
+            ProtocolConstants.ProtocolVersion, ProtocolConstants.MinProtocolVersion, _deviceId, _options.PcName,
+            Port: (ushort)Math.Clamp(_boundPort, 0, ushort.MaxValue),
             Capabilities: _options.Capabilities,
             ServerTimeNs: (ulong)ServerClock.NowNs());
 
@@ -187,8 +187,8 @@ public sealed class CamServer : IDisposable
 
     private void OnPair(Session session, ClientHelloMessage hello, PairRequestMessage request)
     {
-        // Only version 1 is accepted.
-        if (hello.Version < 1 || hello.Version > 1)
+        // Only versions from MinProtocolVersion to ProtocolVersion, both 1, are accepted.
+        if (hello.Version < ProtocolConstants.MinProtocolVersion || hello.Version > ProtocolConstants.ProtocolVersion)
         {
             // SendNow, not Send: Dispose follows at once and stops the writer, so a queued refusal
             // would never go out.

@@ -11,7 +11,7 @@ public sealed record ConnectedClient(
 public sealed class CamServerOptions
 {
     /// <summary>The port to listen on.</summary>
-    public int Port { get; init; } = 47730;
+    public int Port { get; init; } = ProtocolConstants.DefaultPort;
 
     /// <summary>Name announced to the iPad. Defaults to this machine's name.</summary>
     public string PcName { get; init; } = Environment.MachineName;

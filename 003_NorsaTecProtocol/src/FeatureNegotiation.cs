@@ -35,7 +35,7 @@ public static class FeatureNegotiation
     {
         // All three conditions are required; any one failing advertises no audio.
         if (kind == SourceKind.Screen && audioEnabled && SendsOpus(clientCapabilities))
-            return (AudioCodec.Opus, 48_000, 2, opusBitrateBps);
+            return (AudioCodec.Opus, ProtocolConstants.OpusSampleRate, 2, opusBitrateBps);
 
         return (AudioCodec.None, 0, 0, 0);
     }

@@ -32,11 +32,11 @@ public sealed class MdnsAdvertiser : IDisposable
         var txt = new Dictionary<string, string>(StringComparer.Ordinal)
         {
             ["txtvers"] = "1",
-            ["proto"] = "1",
+            ["proto"] = ProtocolConstants.ProtocolVersion.ToString(),
             ["name"] = computerName,
             ["id"] = deviceId,
             ["pair"] = "1",
-            ["feat"] = "screen,opus",
+            [ProtocolConstants.FeatureTxtKey] = ProtocolConstants.FeatureTxtValue,
         };
         // Extra entries replace defaults with the same (case-sensitive) key.
         if (extraTxt != null)
@@ -47,7 +47,7 @@ public sealed class MdnsAdvertiser : IDisposable
     public int BoundPort => _boundPort;
     public bool ListeningOnMdnsPort { get; private set; }
 
-    public string InstanceFullName => $"{EscapeInstance(_instanceName)}._cydaza-cam._tcp.local";
+    public string InstanceFullName => $"{EscapeInstance(_instanceName)}.{ProtocolConstants.ServiceTypeDns}";
 
     public void Start()
     {
@@ -225,7 +225,7 @@ public sealed class MdnsAdvertiser : IDisposable
             offset += 4; // qtype + qclass
             // Matches on substring, so a query for the service type or for our instance name
             // anywhere in the name answers.
-            if (name.Contains("_cydaza-cam._tcp", StringComparison.OrdinalIgnoreCase) ||
+            if (name.Contains(ProtocolConstants.ServiceType, StringComparison.OrdinalIgnoreCase) ||
                 name.Contains(_instanceName, StringComparison.OrdinalIgnoreCase))
                 return true;
         }

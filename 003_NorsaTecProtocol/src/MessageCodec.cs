@@ -11,8 +11,8 @@ public static class MessageCodec
     /// 8 MiB (8 × 1024 × 1024). Both Pack and TryTakeFrame enforce it, so neither side builds or
     /// accepts a larger frame.
     /// </summary>
-    private const int MaxFramePayload = 8388608;
-    private const int FrameHeaderSize = 8;
+    private const int MaxFramePayload = ProtocolConstants.MaxPayloadBytes;
+    private const int FrameHeaderSize = ProtocolConstants.HeaderSize;
     private const int DeviceIdSize = 16;
     private const int MaxSourceLabelChars = 120;
 
