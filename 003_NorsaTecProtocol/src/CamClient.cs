@@ -55,12 +55,11 @@ public sealed class CamClient : IDisposable
         };
         result._reader.Start();
 
-        // This holds the start time, and both waits below measure from it, so timeoutMs bounds
-        // Hello and pairing together.
-        var deadline = Environment.TickCount64;
+        // Both waits below measure from this start, so timeoutMs bounds Hello and pairing together.
+        var started = Environment.TickCount64;
         while (result.Hello is null)
         {
-            if (Environment.TickCount64 - deadline > timeoutMs)
+            if (Environment.TickCount64 - started > timeoutMs)
             {
                 result.Dispose();
                 throw new TimeoutException("Timed out waiting for Hello.");
@@ -82,7 +81,7 @@ public sealed class CamClient : IDisposable
         // Either a PairAccept or a PairReject ends the wait.
         while (!result.Paired && result.RejectMessage is null)
         {
-            if (Environment.TickCount64 - deadline > timeoutMs)
+            if (Environment.TickCount64 - started > timeoutMs)
             {
                 result.Dispose();
                 throw new TimeoutException("Timed out waiting for pairing.");
@@ -105,8 +104,8 @@ public sealed class CamClient : IDisposable
     /// </summary>
     public VideoMessage? WaitForVideo(int timeoutMs)
     {
-        var deadline = Environment.TickCount64;
-        while (Environment.TickCount64 - deadline < timeoutMs)
+        var started = Environment.TickCount64;
+        while (Environment.TickCount64 - started < timeoutMs)
         {
             lock (_gate)
             {
@@ -143,9 +142,9 @@ public sealed class CamClient : IDisposable
     public bool WaitForClock(int timeoutMs)
     {
         // Returns true as soon as any observation is stored, including one from an earlier ping.
-        var deadline = Environment.TickCount64;
+        var started = Environment.TickCount64;
         SendClockPing();
-        while (Environment.TickCount64 - deadline < timeoutMs)
+        while (Environment.TickCount64 - started < timeoutMs)
         {
             if (Clock.Count > 0)
                 return true;

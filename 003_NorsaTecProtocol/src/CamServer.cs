@@ -344,7 +344,7 @@ public sealed class CamServer : IDisposable
         /// </summary>
         public Capabilities ClientCapabilities => _hello?.Capabilities ?? Capabilities.None;
 
-        private readonly object _writeGate = new();
+        private readonly object _queueGate = new();
         /// <summary>Held for every write to the socket, so a frame sent now never lands inside one being sent.</summary>
         private readonly object _streamGate = new();
         private readonly Queue<byte[]> _control = new();
@@ -401,7 +401,7 @@ public sealed class CamServer : IDisposable
         /// <summary>Queue a video frame to replace whatever stale one is still waiting.</summary>
         public void SendVideo(byte[] framed, bool keyframe)
         {
-            lock (_writeGate)
+            lock (_queueGate)
             {
                 // A keyframe still waiting is not made obsolete by a delta frame; keep it.
                 if (_video != null && _videoIsKeyframe && !keyframe)
@@ -431,7 +431,7 @@ public sealed class CamServer : IDisposable
 
         private void EnqueueControl(byte[] framed)
         {
-            lock (_writeGate) _control.Enqueue(framed);
+            lock (_queueGate) _control.Enqueue(framed);
             _wake.Set();
         }
 
@@ -452,7 +452,7 @@ public sealed class CamServer : IDisposable
                 while (true)
                 {
                     byte[]? next = null;
-                    lock (_writeGate)
+                    lock (_queueGate)
                     {
                         if (_control.Count > 0) next = _control.Dequeue();
                         else if (_video != null) { next = _video; _video = null; }
@@ -461,7 +461,7 @@ public sealed class CamServer : IDisposable
 
                     try
                     {
-                        // Not under _writeGate, so publishers can replace the waiting frame meanwhile.
+                        // Not under _queueGate, so publishers can replace the waiting frame meanwhile.
                         lock (_streamGate)
                         {
                             _stream.Write(next, 0, next.Length);

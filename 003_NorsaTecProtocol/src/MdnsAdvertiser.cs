@@ -105,7 +105,7 @@ public sealed class MdnsAdvertiser : IDisposable
     private void Loop()
     {
         var buf = new byte[1500];
-        var lastAnnounce = DateTime.UtcNow;
+        var nextAnnounce = DateTime.UtcNow;
         while (!_cts.IsCancellationRequested)
         {
             // _sockets only ever holds the one socket added by OpenSocket.
@@ -123,14 +123,14 @@ public sealed class MdnsAdvertiser : IDisposable
                     try { s.SendTo(resp, new IPEndPoint(MulticastV4, MdnsPort)); } catch { }
                 }
             }
-            // lastAnnounce starts at now, so the first announcement goes out on the first pass.
-            if (DateTime.UtcNow >= lastAnnounce)
+            // nextAnnounce starts at now, so the first announcement goes out on the first pass.
+            if (DateTime.UtcNow >= nextAnnounce)
             {
                 var announce = BuildResponse(120);
                 try { s.SendTo(announce, new IPEndPoint(MulticastV4, MdnsPort)); } catch { }
                 // When not on 5353 we never receive queries, so the more frequent announcements
                 // are the only way clients see us.
-                lastAnnounce = DateTime.UtcNow.AddSeconds(ListeningOnMdnsPort ? 8 : 2);
+                nextAnnounce = DateTime.UtcNow.AddSeconds(ListeningOnMdnsPort ? 8 : 2);
             }
         }
     }

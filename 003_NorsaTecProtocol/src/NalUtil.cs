@@ -47,7 +47,7 @@ public static class NalUtil
 
             var type = hevc ? HevcType(nal[0]) : H264Type(nal[0]);
             // The access unit delimiter is type 35 in HEVC and type 9 in H.264.
-            var isAudOrAud = hevc ? type == 35 : type == 9;
+            var isDelimiter = hevc ? type == 35 : type == 9;
             // In HEVC, types 0–31 are VCL. For H.264, only non-IDR (1) and IDR (5) slices count
             // here.
             var isVcl = hevc ? type <= 31 : type is 1 or 5;
@@ -55,7 +55,7 @@ public static class NalUtil
             var leadsPicture = hevc ? type is >= 32 and <= 34 or 39 : type is >= 6 and <= 8;
 
             // The Count check stops a leading delimiter from emitting an empty access unit.
-            if (current.Count > 0 && (isAudOrAud || ((isVcl || leadsPicture) && hasVcl)))
+            if (current.Count > 0 && (isDelimiter || ((isVcl || leadsPicture) && hasVcl)))
             {
                 result.Add(BuildLengthPrefixed(current));
                 current.Clear();
@@ -82,7 +82,7 @@ public static class NalUtil
     /// </summary>
     public static List<byte[]> SplitAnnexB(ReadOnlySpan<byte> data)
     {
-        var starts = new List<(int Start, int End)>();
+        var ranges = new List<(int Start, int End)>();
         var i = 0;
         var startCodeStart = -1;
         while (i + 3 < data.Length)
@@ -105,7 +105,7 @@ public static class NalUtil
 
             if (startCodeStart >= 0)
             {
-                starts.Add((startCodeStart, i));
+                ranges.Add((startCodeStart, i));
             }
 
             i += startCodeLength;
@@ -115,11 +115,11 @@ public static class NalUtil
         // The last NAL runs to the end of the data. A start code in the final bytes adds nothing.
         if (startCodeStart >= 0 && startCodeStart < data.Length)
         {
-            starts.Add((startCodeStart, data.Length));
+            ranges.Add((startCodeStart, data.Length));
         }
 
-        var result = new List<byte[]>(starts.Count);
-        foreach (var (start, endExclusive) in starts)
+        var result = new List<byte[]>(ranges.Count);
+        foreach (var (start, endExclusive) in ranges)
         {
             var end = endExclusive;
             // Trailing zero bytes are treated as padding before the next start code and are
