@@ -1,4 +1,3 @@
-using System.Threading;
 using System.Windows;
 using System.Windows.Threading;
 

@@ -1,16 +1,10 @@
 using System.Drawing;
-using System.Runtime.InteropServices;
-using System.Threading;
 using System.Windows;
-using System.Windows.Controls;
-using System.Windows.Documents;
 using System.Windows.Forms;
 using System.Windows.Interop;
 using System.Windows.Media;
 using System.Windows.Media.Imaging;
 using System.Windows.Threading;
-using Application = System.Windows.Application;
-using MessageBox = System.Windows.MessageBox;
 
 namespace NorsaTec;
 
@@ -339,13 +333,12 @@ public partial class MainWindow : Window
         Register(_settings.Hotkeys.Toggle, 3, hwnd, _settings.Hotkeys.Toggle.VirtualKey);
         if (_settings.Hotkeys.UseNumpadForShowHide)
         {
-            if (!TryRegister(hwnd, 5, (uint)Win32.MOD_NOREPEAT, Win32.VK_ADD))
+            if (!TryRegister(hwnd, 5, Win32.MOD_NOREPEAT, Win32.VK_ADD))
                 AppLog.Write("Numpad + (resize the overlay larger) is already in use.");
-            if (!TryRegister(hwnd, 6, (uint)Win32.MOD_NOREPEAT, Win32.VK_SUBTRACT))
+            if (!TryRegister(hwnd, 6, Win32.MOD_NOREPEAT, Win32.VK_SUBTRACT))
                 AppLog.Write("Numpad − (resize the overlay smaller) is already in use.");
         }
-        string moveCombo = RegisterMove(hwnd);
-        _model.MoveCombo = moveCombo;
+        _model.MoveCombo = RegisterMove(hwnd);
     }
 
     // The configured combo first; if another app already owns it, fall back so the show can't
@@ -358,9 +351,9 @@ public partial class MainWindow : Window
         AppLog.Write("Move overlay (" + desc + ") is already in use.");
         var fallbacks = new[]
         {
-            ((uint)(Win32.MOD_CONTROL | Win32.MOD_ALT | Win32.MOD_SHIFT | Win32.MOD_NOREPEAT), (uint)Win32.VK_M, "Ctrl+Alt+Shift+M"),
-            ((uint)(Win32.MOD_CONTROL | Win32.MOD_SHIFT | Win32.MOD_NOREPEAT), (uint)Win32.VK_M, "Ctrl+Shift+M"),
-            ((uint)(Win32.MOD_CONTROL | Win32.MOD_ALT | Win32.MOD_NOREPEAT), (uint)Win32.VK_O, "Ctrl+Alt+O"),
+            (Win32.MOD_CONTROL | Win32.MOD_ALT | Win32.MOD_SHIFT | Win32.MOD_NOREPEAT, (uint)Win32.VK_M, "Ctrl+Alt+Shift+M"),
+            (Win32.MOD_CONTROL | Win32.MOD_SHIFT | Win32.MOD_NOREPEAT, (uint)Win32.VK_M, "Ctrl+Shift+M"),
+            (Win32.MOD_CONTROL | Win32.MOD_ALT | Win32.MOD_NOREPEAT, (uint)Win32.VK_O, "Ctrl+Alt+O"),
         };
         foreach (var (mods, key, combo) in fallbacks)
         {

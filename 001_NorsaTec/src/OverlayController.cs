@@ -1,6 +1,5 @@
 using System.IO;
 using System.Runtime.InteropServices;
-using NorsaTec.Capture;
 using NorsaTec.Protocol;
 using Vortice.Direct3D;
 using Vortice.Direct3D11;
@@ -15,7 +14,6 @@ namespace NorsaTec;
 /// </summary>
 internal sealed class OverlayController : IDisposable
 {
-    private const int Shadow = 0;
     private nint _hwnd;
     private bool _classReady;
     private Thread? _thread;
@@ -135,7 +133,7 @@ internal sealed class OverlayController : IDisposable
                 WndProc = _wndProc,
                 Instance = instance,
                 ClassName = "NorsaTecOverlay",
-                Cursor = Win32.LoadCursor(nint.Zero, (nint)32512)
+                Cursor = Win32.LoadCursor(nint.Zero, Win32.IdcArrow)
             };
             Win32.RegisterClassEx(ref wc);
             _classReady = true;
@@ -158,7 +156,7 @@ internal sealed class OverlayController : IDisposable
         {
             throw new InvalidOperationException("Could not create the overlay window.");
         }
-        Win32.SetWindowPos(_hwnd, (nint)(-1), 0, 0, 0, 0, Win32.SwpNoMove | Win32.SwpNoSize | Win32.SwpNoActivate | 0x0040u);
+        Win32.SetWindowPos(_hwnd, -1, 0, 0, 0, 0, Win32.SwpNoMove | Win32.SwpNoSize | Win32.SwpNoActivate | 0x0040u);
     }
 
     private nint WndProc(nint hwnd, uint msg, nint wParam, nint lParam)
@@ -168,14 +166,14 @@ internal sealed class OverlayController : IDisposable
             // Returning 3 answers the mouse-activate message with no activation, so clicking the
             // overlay leaves focus with the window in front.
             case 0x0021:
-                return (nint)3;
+                return 3;
             case Win32.WmSetCursor:
                 // Only the client area gets the handle cursors. Returning 1 stops DefWindowProc
                 // from resetting the cursor.
                 if ((lParam.ToInt64() & 0xffff) == Win32.HtClient)
                 {
                     Win32.SetCursor(CursorFor(HitAtCursor()));
-                    return (nint)1;
+                    return 1;
                 }
                 break;
             case Win32.WmLButtonDown:
@@ -305,7 +303,7 @@ internal sealed class OverlayController : IDisposable
         // left and 9 up.
         int x = rect.Left + (rect.Width - width) / 2;
         int y = rect.Top + (rect.Height - height) / 2;
-        Win32.SetWindowPos(_hwnd, (nint)(-1), x, y, width, height, Win32.SwpNoActivate);
+        Win32.SetWindowPos(_hwnd, -1, x, y, width, height, Win32.SwpNoActivate);
         SavePlacement();
     }
 
@@ -346,7 +344,7 @@ internal sealed class OverlayController : IDisposable
         int choice = Win32.TrackPopupMenu(menu, 0x0100u | 0x0080u, point.X, point.Y, 0, _hwnd, nint.Zero);
         Win32.DestroyMenu(menu);
         // Dismissing the menu keeps the current radius and skips the save.
-        double value = choice switch
+        _radiusDips = choice switch
         {
             1 => 0,
             2 => 8,
@@ -354,7 +352,6 @@ internal sealed class OverlayController : IDisposable
             4 => 32,
             _ => _radiusDips
         };
-        _radiusDips = value;
         if (choice != 0)
         {
             SavePlacement();
@@ -386,7 +383,7 @@ internal sealed class OverlayController : IDisposable
             OverlayHandle.SouthWest => Win32.IdcSizeNESW,
             _ => Win32.IdcArrow
         };
-        return Win32.LoadCursor(nint.Zero, (nint)id);
+        return Win32.LoadCursor(nint.Zero, id);
     }
 
     private void BeginDrag(nint lParam)
@@ -444,7 +441,7 @@ internal sealed class OverlayController : IDisposable
                 new OverlayBox(_dragRect.X, _dragRect.Y, _dragRect.Width, _dragRect.Height),
                 moveLeft, moveTop, affectX, affectY, dx, dy, _aspect, aspect, monitor.Width, monitor.Height);
         }
-        Win32.SetWindowPos(_hwnd, (nint)(-1), box.X, box.Y, box.Width, box.Height, 0x0004u | Win32.SwpNoActivate);
+        Win32.SetWindowPos(_hwnd, -1, box.X, box.Y, box.Width, box.Height, 0x0004u | Win32.SwpNoActivate);
     }
 
     private static void Axes(OverlayHandle handle, out bool moveLeft, out bool moveTop, out bool affectX, out bool affectY)
@@ -651,8 +648,7 @@ internal sealed class OverlayController : IDisposable
         info.Header.BitCount = 32;
         nint screen = Win32.GetDC(nint.Zero);
         nint memory = Win32.CreateCompatibleDC(screen);
-        nint bits = nint.Zero;
-        nint bitmap = Win32.CreateDIBSection(screen, ref info, 0, out bits, nint.Zero, 0);
+        nint bitmap = Win32.CreateDIBSection(screen, ref info, 0, out nint bits, nint.Zero, 0);
         try
         {
             Marshal.Copy(pixels, 0, bits, pixels.Length);
@@ -1010,7 +1006,7 @@ internal sealed class OverlayController : IDisposable
             return;
         }
         _lastForeground = foreground;
-        Win32.SetWindowPos(_hwnd, (nint)(-1), 0, 0, 0, 0, Win32.SwpNoMove | Win32.SwpNoSize | Win32.SwpNoActivate);
+        Win32.SetWindowPos(_hwnd, -1, 0, 0, 0, 0, Win32.SwpNoMove | Win32.SwpNoSize | Win32.SwpNoActivate);
     }
 
     private void ApplyWindowStyle()
@@ -1027,8 +1023,8 @@ internal sealed class OverlayController : IDisposable
         {
             style |= 0x00200000;
         }
-        Win32.SetWindowLong(_hwnd, Win32.GwlExStyle, (nint)style);
-        Win32.SetWindowPos(_hwnd, (nint)(-1), 0, 0, 0, 0, Win32.SwpNoMove | Win32.SwpNoSize | Win32.SwpNoActivate | 0x0040u);
+        Win32.SetWindowLong(_hwnd, Win32.GwlExStyle, style);
+        Win32.SetWindowPos(_hwnd, -1, 0, 0, 0, 0, Win32.SwpNoMove | Win32.SwpNoSize | Win32.SwpNoActivate | 0x0040u);
     }
 
 }

@@ -1,5 +1,4 @@
 using System.Runtime.InteropServices;
-using Vortice.Direct3D;
 using Vortice.Direct3D11;
 using Vortice.DXGI;
 using NorsaTec.Protocol;
