@@ -920,7 +920,7 @@ internal sealed class CapturePipeline : IDisposable
             if (_configKey == null) return;
 
             _onVideo?.Invoke(new VideoMessage(
-                (ulong)(time * 100),
+                (ulong)ServerClock.From100Ns(time),
                 (ulong)ServerClock.NowNs(),
                 _frameIndex++,
                 NalUtil.AccessUnitIsKeyframe(unit, hevc) ? VideoFlags.Keyframe : VideoFlags.None,

@@ -377,7 +377,7 @@ internal sealed class MainViewModel : Observable
         {
             AppLog.Write(exception.ToString());
             ErrorDetails = exception.ToString();
-            StatusText = "Couldn't start this camera. Try another mode or close other apps using it.";
+            StatusText = VideoCapturePlan.FriendlyFailure;
         }
     }
 

@@ -159,7 +159,7 @@ public partial class MainWindow : Window
             AppLog.Write(ex.ToString());
             _model.ErrorDetails = ex.ToString();
             _model.StatusText = ex.ToString().Contains("HRESULT", StringComparison.OrdinalIgnoreCase)
-                ? "Couldn't start this camera. Try another mode or close other apps using it."
+                ? VideoCapturePlan.FriendlyFailure
                 : ex.Message;
         }
     }
@@ -311,7 +311,7 @@ public partial class MainWindow : Window
     {
         // This one message is shown to the user as it stands; any other exception gets a generic
         // status, with full details kept.
-        string status = exception.Message == "The encoder stopped. Pairing is still saved, but video is not being sent."
+        string status = exception.Message == LiveLink.EncoderStopped
             ? exception.Message
             : "CydaZa Cam hit a problem and stopped.";
         // BeginInvoke lets this be called from any thread without waiting on the UI.
@@ -448,6 +448,6 @@ public partial class MainWindow : Window
         // already taken; Escape with no modifiers stays registered only during move mode.
         Win32.UnregisterHotKey(_source.Handle, _escapeHotkey);
         if (_model.MoveMode)
-            Win32.RegisterHotKey(_source.Handle, _escapeHotkey, 0, 0x1B);
+            Win32.RegisterHotKey(_source.Handle, _escapeHotkey, 0, Win32.VkEscape);
     }
 }

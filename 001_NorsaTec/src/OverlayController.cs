@@ -34,7 +34,7 @@ internal sealed class OverlayController : IDisposable
     private readonly object _editGate = new();
     private long _lastInputMs;
     private bool _editing;
-    private double _radiusDips = 16;
+    private double _radiusDips = OverlayEdit.DefaultRadiusDips;
     private float _drawnChrome = -1f;
     public event Action? MoveModeChanged;
     public bool MoveMode => _moveMode;
@@ -145,11 +145,11 @@ internal sealed class OverlayController : IDisposable
         if (settings.Placements.TryGetValue(monitor.DeviceName, out OverlayPlacement? saved))
         {
             video = OverlayLayout.FromRelative(monitor, new RelativePlacement(saved.X, saved.Y, saved.Width, saved.Height));
-            _radiusDips = saved.CornerRadius ?? 16;
+            _radiusDips = saved.CornerRadius ?? OverlayEdit.DefaultRadiusDips;
         }
         PixelRect outer = Outer(video);
         _hwnd = Win32.CreateWindowEx(
-            0x00000008 | 0x00000080 | 0x00080000 | 0x00200000 | 0x08000000,
+            OverlayChrome.ExStyle | 0x00200000,
             "NorsaTecOverlay", "CydaZa Cam", unchecked((int)0x90000000u),
             outer.X, outer.Y, outer.Width, outer.Height, nint.Zero, nint.Zero, instance, nint.Zero);
         if (_hwnd == nint.Zero)
@@ -269,7 +269,7 @@ internal sealed class OverlayController : IDisposable
             }
             // This runs on the render thread while the window thread writes _lastInputMs, hence
             // the lock. Once the fade reaches zero, edit mode ends here with no key or click.
-            double alpha = OverlayEdit.ChromeAlpha(Environment.TickCount64 - _lastInputMs, 5000, 250);
+            double alpha = OverlayEdit.ChromeAlpha(Environment.TickCount64 - _lastInputMs, OverlayEdit.HideAfterMs, OverlayEdit.FadeMs);
             if (alpha > 0)
             {
                 return (float)alpha;
@@ -1018,7 +1018,7 @@ internal sealed class OverlayController : IDisposable
         // This is the same extended style as at creation. The GDI fallback drops 0x00200000, the
         // flag that leaves the window without a redirection bitmap, because UpdateLayeredWindow
         // presents through that bitmap.
-        int style = 0x00000008 | 0x00000080 | 0x00080000 | 0x08000000;
+        int style = OverlayChrome.ExStyle;
         if (!_gdi)
         {
             style |= 0x00200000;

@@ -262,9 +262,9 @@ internal sealed partial class ScreenCaptureSource : IDisposable
             // The frame's own time stamp (100 ns ticks) is used when it lies
             // within two seconds of now; otherwise the current time is taken.
             long nowNs = ServerClock.NowNs();
-            // SystemRelativeTime is in 100 ns ticks, so ×100 gives nanoseconds. If it differs from
-            // ServerClock by 2 s or more, the arrival time is used instead.
-            long sinceBootNs = frame.SystemRelativeTime.Ticks * 100;
+            // SystemRelativeTime is in 100 ns ticks. If it differs from ServerClock by 2 s or more,
+            // the arrival time is used instead.
+            long sinceBootNs = ServerClock.From100Ns(frame.SystemRelativeTime.Ticks);
             long captureNs = Math.Abs(sinceBootNs - nowNs) < 2_000_000_000
                 ? sinceBootNs : nowNs;
 
@@ -349,8 +349,8 @@ internal sealed partial class ScreenCaptureSource : IDisposable
 
                 var acquire = dup.AcquireNextFrame(100, out var info, out var resource);
                 // A 100 ms timeout lets the loop re-check _running.
-                if (acquire.Code == unchecked((int)0x887A0027)) continue;   // DXGI_ERROR_WAIT_TIMEOUT
-                if (acquire.Code == unchecked((int)0x887A0026))             // DXGI_ERROR_ACCESS_LOST
+                if (acquire == Vortice.DXGI.ResultCode.WaitTimeout) continue;
+                if (acquire == Vortice.DXGI.ResultCode.AccessLost)
                 {
                     dup.Dispose();
                     dup = null;

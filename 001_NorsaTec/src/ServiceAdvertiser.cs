@@ -136,14 +136,14 @@ internal sealed class ServiceAdvertiser : IDisposable
 
         public static WindowsRegistration? TryStart(string computerName, int port, string deviceId)
         {
-            string instance = ProtocolConstants.InstanceName(computerName) + "._cydaza-cam._tcp.local";
+            string instance = ProtocolConstants.InstanceName(computerName) + "." + ProtocolConstants.ServiceTypeDns;
             // Spaces become hyphens, e.g. "Office PC" gives "Office-PC.local".
             string host = computerName.Trim().Replace(' ', '-') + ".local";
 
             // Keys pair with values by index, and the loop uses keys.Length for both, so the two
             // arrays must stay the same length.
-            string[] keys = { "txtvers", "proto", "name", "id", "pair", "feat" };
-            string[] values = { "1", ProtocolConstants.ProtocolVersion.ToString(), computerName, deviceId, "1", "screen,opus" };
+            string[] keys = { "txtvers", "proto", "name", "id", "pair", ProtocolConstants.FeatureTxtKey };
+            string[] values = { "1", ProtocolConstants.ProtocolVersion.ToString(), computerName, deviceId, "1", ProtocolConstants.FeatureTxtValue };
 
             // Every string allocated here is tracked so FreeStrings releases it together in
             // FreeNow.

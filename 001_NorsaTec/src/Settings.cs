@@ -64,10 +64,10 @@ internal sealed class AppSettings
     public bool StartWhenOpened { get; set; }
 
     public string? ScreenTargetId { get; set; }
-    public int ScreenHeight { get; set; } = 1080;
-    public int ScreenFps { get; set; } = 60;
+    public int ScreenHeight { get; set; } = ScreenPlan.DefaultHeight;
+    public int ScreenFps { get; set; } = ScreenPlan.DefaultFps;
     public VideoCodecChoice ScreenCodec { get; set; } = VideoCodecChoice.H264;
-    public int ScreenBitrateBps { get; set; } = 25_000_000;
+    public int ScreenBitrateBps { get; set; } = ScreenPlan.DefaultBitrateH264;
     public bool ScreenAudio { get; set; } = true;
 
     public HotkeySettings Hotkeys { get; set; } = new();

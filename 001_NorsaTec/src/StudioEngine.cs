@@ -25,7 +25,7 @@ internal sealed class StudioEngine : IDisposable
     /// every client that connects gets the goodbye message instead of video.
     /// </summary>
     private bool _encoderDown;
-    private string _encoderMessage = "The encoder stopped. Pairing is still saved, but video is not being sent.";
+    private string _encoderMessage = LiveLink.EncoderStopped;
     /// <summary>
     /// Records what the current preview shows, so StartPreview can skip a restart when the settings
     /// are unchanged.
@@ -391,7 +391,7 @@ internal sealed class StudioEngine : IDisposable
         var toSend = !_settings.ScreenAudio ? config : config with
         {
             AudioCodec = AudioCodec.Opus,
-            AudioSampleRate = 48000,
+            AudioSampleRate = ProtocolConstants.OpusSampleRate,
             AudioChannels = 2,
             AudioBitrateBps = 128000
         };
@@ -528,7 +528,7 @@ internal sealed class StudioEngine : IDisposable
             {
                 // Runs on a connection thread, so a failure here is logged and reported instead of thrown.
                 AppLog.Write(ex.ToString());
-                TellClientEncoderFailed("The encoder stopped. Pairing is still saved, but video is not being sent.");
+                TellClientEncoderFailed(LiveLink.EncoderStopped);
             }
         };
 
@@ -562,7 +562,7 @@ internal sealed class StudioEngine : IDisposable
         _encoderDown = true;
         // A blank message falls back to the default text, so the client always gets a reason.
         _encoderMessage = string.IsNullOrWhiteSpace(message)
-            ? "The encoder stopped. Pairing is still saved, but video is not being sent."
+            ? LiveLink.EncoderStopped
             : message;
 
         AppLog.Write(_encoderMessage);
