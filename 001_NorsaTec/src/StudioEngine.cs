@@ -384,7 +384,7 @@ internal sealed class StudioEngine : IDisposable
     }
 
     /// <summary>The session the iPad is connecting to must advertise game audio before it sends any.</summary>
-    private void OnScreenConfig(NorsaTec.Protocol.StreamConfigMessage config)
+    private void OnScreenConfig(StreamConfigMessage config)
     {
         // Audio fields are added only when game audio is on: Opus, 48 kHz stereo, 128 kbit/s. The
         // with copy leaves the capture's config unchanged.
@@ -581,18 +581,13 @@ internal sealed class StudioEngine : IDisposable
         StatsChanged?.Invoke();
     }
 
-    private void OnConfig(NorsaTec.Protocol.StreamConfigMessage config)
+    private void OnConfig(StreamConfigMessage config)
     {
-        _server?.PublishStreamConfig(MirrorConfig(config));
+        _server?.PublishStreamConfig(config);
     }
 
-    private void OnVideo(NorsaTec.Protocol.VideoMessage video)
+    private void OnVideo(VideoMessage video)
     {
-        if (_settings.MirrorStream)
-        {
-            video = video with { Flags = video.Flags };
-        }
-
         _server?.PublishVideo(video);
 
         var now = Stopwatch.GetTimestamp();
@@ -631,6 +626,4 @@ internal sealed class StudioEngine : IDisposable
         // Raised outside the lock so handlers never run while holding _statsGate.
         StatsChanged?.Invoke();
     }
-
-    private StreamConfigMessage MirrorConfig(StreamConfigMessage config) => config;
 }
