@@ -27,7 +27,7 @@ internal sealed class OverlayController : IDisposable
     private OverlayHandle _drag;
     private Win32.Point _dragStart;
     private PixelRect _dragRect;
-    private bool _aspect = true;
+    private bool _keepAspect = true;
     private readonly Win32.WndProc _wndProc;
     private bool _gdi;
     private nint _lastForeground;
@@ -406,7 +406,7 @@ internal sealed class OverlayController : IDisposable
         Win32.GetCursorPos(out _dragStart);
         _dragRect = new PixelRect(rect.Left, rect.Top, rect.Width, rect.Height);
         // Holding Shift when the drag starts frees the aspect ratio for the whole drag.
-        _aspect = (Win32.GetAsyncKeyState(Win32.VkShift) & 0x8000) == 0;
+        _keepAspect = (Win32.GetAsyncKeyState(Win32.VkShift) & 0x8000) == 0;
         Win32.SetCapture(_hwnd);
     }
 
@@ -439,7 +439,7 @@ internal sealed class OverlayController : IDisposable
                 : (double)frame.Width / frame.Height;
             box = OverlayEdit.Resize(
                 new OverlayBox(_dragRect.X, _dragRect.Y, _dragRect.Width, _dragRect.Height),
-                moveLeft, moveTop, affectX, affectY, dx, dy, _aspect, aspect, monitor.Width, monitor.Height);
+                moveLeft, moveTop, affectX, affectY, dx, dy, _keepAspect, aspect, monitor.Width, monitor.Height);
         }
         Win32.SetWindowPos(_hwnd, -1, box.X, box.Y, box.Width, box.Height, 0x0004u | Win32.SwpNoActivate);
     }
