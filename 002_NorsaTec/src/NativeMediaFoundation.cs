@@ -1,5 +1,3 @@
-using System;
-
 namespace NorsaTec;
 
 internal sealed class CameraStartException : Exception

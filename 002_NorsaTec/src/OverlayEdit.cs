@@ -105,7 +105,7 @@ internal static class OverlayEdit
         }
 
         width = Math.Clamp(width, MinWidth, maxWidth);
-        height = Math.Clamp(height, Math.Max(90, 40), maxHeight);
+        height = Math.Clamp(height, 90, maxHeight);
         return (width, height);
     }
 

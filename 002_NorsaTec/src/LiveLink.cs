@@ -46,19 +46,19 @@ internal static class LiveLink
 
         // Both start true because a client's first picture must be a keyframe, so the first
         // submitted input is forced.
-        var input_waiting = true;
-        var keyframe_requested = true;
+        var inputWaiting = true;
+        var keyframeRequested = true;
 
         foreach (var signal in events)
         {
-            var batch = AsyncEncoderDriver.OnEvent(signal, input_waiting, keyframe_requested);
+            var batch = AsyncEncoderDriver.OnEvent(signal, inputWaiting, keyframeRequested);
             commands.AddRange(batch);
             // Once an input is submitted, nothing is waiting and the keyframe request is spent, so
             // later NeedInput events yield no commands.
             if (batch.Contains(EncoderCommand.SubmitInput))
             {
-                input_waiting = false;
-                keyframe_requested = false;
+                inputWaiting = false;
+                keyframeRequested = false;
             }
         }
 
